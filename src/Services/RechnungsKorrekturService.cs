@@ -1,0 +1,266 @@
+using Microsoft.Win32;
+using RechnungsManager_V2.Configuration;
+using RechnungsManager_V2.Helper;
+using RechnungsManager_V2.Models;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Windows;
+
+namespace RechnungsManager_V2.Services
+{
+    class RechnungsKorrekturService
+    {
+        private int _paketServiceId;
+
+        private List<RechnungsKorrektur> rechnungsKorrekturList = new List<RechnungsKorrektur>();
+        private Dictionary<long, List<RechnungsKorrektur>> rechnungsKorrekturBelegNummerList = new Dictionary<long, List<RechnungsKorrektur>>();
+
+        private string folderPath = "";
+        public List<RechnungsKorrekturCsvPreview> previewList = new List<RechnungsKorrekturCsvPreview>();
+
+        public RechnungsKorrekturService(int paketServiceID)
+        {
+            _paketServiceId = paketServiceID;
+        }
+        public void createRechnungsKorrektur(List<RechnungsKorrektur> rechnungsKorrekturList, bool preview)
+        {
+            this.rechnungsKorrekturList = rechnungsKorrekturList;
+            cleanRechnungskorrekturen();
+            groupRechnungsKorrekturByBelegNummer();
+
+            // keine Korrekturen angewendet!
+            if (rechnungsKorrekturList.Count == 0)
+            {
+                System.Windows.MessageBox.Show("Keine Rechnungskorrekturen vorhanden");
+                return;
+            }
+
+            // pro Belegnummer wird EINE Korrektur generiert auf Grundlage der Korrekturen der jeweiligen Stellen
+            foreach (KeyValuePair<long, List<RechnungsKorrektur>> entry in rechnungsKorrekturBelegNummerList)
+            {
+                var key = entry.Key;
+                var value = entry.Value;
+
+                int rechnungsNummer = DatabaseService.Instance.GetNumberBelastungsanzeige() + 1;
+
+                previewList.Add(createRechnungsKorrekturCSV(value, rechnungsNummer));
+            }
+
+            if (preview == false)
+            {
+                if (!selectOutputPath()) return;
+
+                previewList.ForEach(csvPreview => {
+                    saveCSVFile(csvPreview);
+                });
+
+                Process.Start(new ProcessStartInfo
+                {
+                    FileName = folderPath,
+                    UseShellExecute = true
+                });
+            }
+        }
+
+        private string saveCSVFile(RechnungsKorrekturCsvPreview preview)
+        {
+            var fi = ResolveFileInfo(folderPath, preview.Rechnungsnummer, preview.RechnungsMonth, preview.Kundennummer);
+            File.WriteAllText(fi.FullName, preview.Content, Encoding.UTF8);
+
+            DatabaseService.Instance.SetNumberBelastungsanzeige(preview.Rechnungsnummer);
+
+            var pdfRechnungskontrolleService = new PdfRechnungskontrolleService();
+            pdfRechnungskontrolleService.ProcessAllPdf(fi.FullName, folderPath);
+
+            return fi.FullName;
+        }
+
+        private bool selectOutputPath()
+        {
+            var folderDialog = new OpenFolderDialog { Title = "Speicherort waehlen" };
+
+            if (folderDialog.ShowDialog() != true)
+            {
+                System.Windows.MessageBox.Show("Bitte Speicherort waehlen");
+                return false;
+            }
+
+            folderPath = folderDialog.FolderName;
+
+            return true;
+        }
+
+        private void cleanRechnungskorrekturen()
+        {
+            rechnungsKorrekturList.RemoveAll(r => r.positions.Count == 0);
+
+            // Alle Rechnungskorrekturen haben mindestens eine Position, deswegen werden die
+            // Belegdaten auf die Werte der ersten Position gesetzt.
+            foreach (var r in rechnungsKorrekturList)
+            {
+                r.GepardKundennummer = r.positions[0].GepardKundennummer;
+                r.ContactId = r.positions[0].ContactId;
+                r.BelegNr = r.positions[0].BelegNr;
+                r.BelegDatum = r.positions[0].BelegDatum;
+
+                // Zeilenumbrüche als <BR> fuer PDF
+                r.kommenstar = r.kommenstar.Replace("\r\n", "<BR>").Replace("\n", "<BR>");
+
+                // Anführungszeichen, damit der Kommentar eine Zelle bleibt
+                if (r.kommenstar.Contains("<BR>") || r.kommenstar.Contains(';')) r.kommenstar = "\"" + r.kommenstar + "\"";
+
+                UpdateRechnungsDate(r.positions);
+            }
+        }
+
+        private void groupRechnungsKorrekturByBelegNummer()
+        {
+            rechnungsKorrekturBelegNummerList.Clear();
+
+            foreach (var r in rechnungsKorrekturList)
+            {
+                if (!rechnungsKorrekturBelegNummerList.ContainsKey(r.BelegNr)) rechnungsKorrekturBelegNummerList[r.BelegNr] = new List<RechnungsKorrektur>();
+
+                rechnungsKorrekturBelegNummerList[r.BelegNr].Add(r);
+            }
+        }
+
+        public RechnungsKorrekturCsvPreview createRechnungsKorrekturCSV(List<RechnungsKorrektur> rechnungsKorrekturList, int rechnungsNummer)
+        {
+            double[] vat = { 0.00, 0.19, 0.00, 0.00 };
+
+            string gepardKundennummer = rechnungsKorrekturList[0].GepardKundennummer;
+            string contactId = rechnungsKorrekturList[0].ContactId;
+            string rechnungDatum = rechnungsKorrekturList[0].BelegDatum;
+            string rechnungMonth = GetMonth(rechnungDatum);
+            long belegNr = rechnungsKorrekturList[0].BelegNr;
+
+            var sb = new StringBuilder();
+            sb.AppendLine($";;;;;;Kd.-Nr.;{gepardKundennummer}");
+            if (_paketServiceId == 0) sb.AppendLine($";;;;;;Versandstelle;{contactId}");
+
+            sb.AppendLine($";;;;;;Beleg-Nr.;{belegNr}");
+            sb.AppendLine($";;;;;;Belegdatum;{rechnungDatum}");
+
+            sb.AppendLine(";;;;;;;");
+            sb.AppendLine($"Belastungsanzeige;BA16-{rechnungsNummer};;;;;;");
+
+            double summe = 0;
+            int i = 0;
+
+            foreach (var rechnungsKorrektur in rechnungsKorrekturList)
+            {
+                if (rechnungsKorrektur.positions.Count <= 0) return null;
+
+                if (i > 0)
+                {
+                    sb.AppendLine($".;;;;;;;");
+                    sb.AppendLine($".;;;;;;;");
+                    sb.AppendLine($"Belastungsanzeige;;;;;;;");
+                }
+
+                sb.AppendLine($"{rechnungsKorrektur.kommenstar};;;;;;;");
+
+                sb.AppendLine($";;;;;;;");
+                sb.AppendLine($";;;;;;;");
+
+                sb.AppendLine($"Bezeichnung;Paketnummer;Artikelnummer;;St.-Basis;St.%;;brutto EUR");
+
+                sb.AppendLine($";;;;;;;");
+
+                double endSumme = 0;
+                foreach (var rechnungsPos in rechnungsKorrektur.positions)
+                {
+                    double nettobetrag = System.Math.Round(rechnungsPos.Nettobetrag, 2);
+                    double betragAenderung = System.Math.Round(rechnungsPos.BetragAenderung, 2);
+                    double stBasis = (nettobetrag - betragAenderung) * -1;
+                    double bruttoBetrag = stBasis + System.Math.Round(stBasis * vat[_paketServiceId], 2);
+
+                    endSumme += bruttoBetrag;
+                    sb.AppendLine($"{rechnungsPos.Bezeichnung};{rechnungsPos.Paketnummer};{rechnungsPos.ArtikelNr};;{FormatDe(stBasis)};{vat[_paketServiceId] * 100}%;;{FormatDe(bruttoBetrag)}");
+                }
+
+                sb.AppendLine($";;;;;;;");
+                sb.AppendLine($"Summe;;;;;;;{FormatDe(endSumme)}");
+                sb.AppendLine($";;;;;;;");
+
+                summe += endSumme;
+
+                i++;
+            }
+
+            sb.AppendLine($".;;;;;;;");
+            sb.AppendLine($".;;;;;;;");
+            sb.AppendLine($".;;;;;;;");
+
+            sb.AppendLine($"Gesamtsumme;;;;;;;{FormatDe(summe)}");
+
+            return new RechnungsKorrekturCsvPreview
+            {
+                FileName = "",
+                Content = sb.ToString(),
+                BelegNr = belegNr,
+                Kundennummer = gepardKundennummer,
+                Gesamtsumme = summe,
+                Rechnungsnummer = rechnungsNummer,
+                RechnungsMonth = rechnungMonth
+            };
+        }
+
+        static string GetMonth(string date)
+        {
+            if (string.IsNullOrEmpty(date)) return "";
+            string[] parts = date.Split('.');
+            if (parts.Length >= 2) return parts[1];
+            return "";
+        }
+        static void UpdateRechnungsDate(List<RechnungKorrekturPosition> items)
+        {
+            foreach (var item in items)
+            {
+                if (!string.IsNullOrEmpty(item.BelegDatum))
+                {
+                    Int32 month = Convert.ToInt32(GetMonth(item.BelegDatum));
+                    Int32 year = Convert.ToInt32(item.BelegDatum.Split('.')[2]);
+                    if (month == 1)
+                    {
+                        month = 12;
+                        year--;
+                    }
+                    else
+                    {
+                        month--;
+                    }
+
+                    int daysInMonth = DateTime.DaysInMonth(year, month);
+                    item.BelegDatum = (month < 10) ? $"{daysInMonth}.0{month}.{year}" : $"{daysInMonth}.{month}.{year}";
+                }
+            }
+        }
+
+        private static FileInfo ResolveFileInfo(string outputPath, int rechnungsnummer, string rechnungMonth, string kundennummer)
+        {
+            FileInfo fileInfo = new FileInfo(Path.Combine(outputPath, $"BA16_{rechnungsnummer}_Rechnungskontrolle_{rechnungMonth}_{kundennummer}.csv"));
+
+            int resolve = 1;
+
+            while (fileInfo.Exists == true)
+            {
+                fileInfo = new FileInfo(Path.Combine(outputPath, $"BA16_{rechnungsnummer}_{resolve}_Rechnungskontrolle_{rechnungMonth}_{kundennummer}.csv"));
+                resolve++;
+            }
+
+            return fileInfo;
+        }
+
+        private static string FormatDe(double value)
+        {
+            return value.ToString("F2", CultureInfo.InvariantCulture).Replace('.', ',');
+        }
+    }
+}
