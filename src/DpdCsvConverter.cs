@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.ObjectModel;
 using RechnungsManager_V2.ConvertRechnungen;
 using RechnungsManager_V2.DimensionenManager;
@@ -90,17 +91,17 @@ public class DpdCsvConverter(
             rechnung = new Rechnung
             {
                 Id = index,
-                GepardKundennummer = Convert.ToInt64(vertragskonto),
-                BelegNr = Convert.ToInt64(row[_columnNames.IndexOf("INVOICENO")]),
+                GepardKundennummer = System.Convert.ToInt64(vertragskonto),
+                BelegNr = System.Convert.ToInt64(row[_columnNames.IndexOf("INVOICENO")]),
                 BelegDatum = row[_columnNames.IndexOf("INVOICEDATE")],
                 Vertrag = vertragskonto,
                 Vertragskonto = row[_columnNames.IndexOf("CONTRACT_ACCOUNT")],
                 Paketnummer = row[_columnNames.IndexOf("PARCELNO")],
-                ProductNo = Convert.ToInt64(row[_columnNames.IndexOf("PRODUCTNO")]),
-                OriginalBetrag = Convert.ToDouble(row[_columnNames.IndexOf("AMOUNT")]),
-                Nettobetrag = Convert.ToDouble(row[_columnNames.IndexOf("AMOUNT")]),
+                ProductNo = System.Convert.ToInt64(row[_columnNames.IndexOf("PRODUCTNO")]),
+                OriginalBetrag = System.Convert.ToDouble(row[_columnNames.IndexOf("AMOUNT")]),
+                Nettobetrag = System.Convert.ToDouble(row[_columnNames.IndexOf("AMOUNT")]),
                 Datum = row[_columnNames.IndexOf("ISCANDATE")],
-                Gewicht = Convert.ToDouble(row[_columnNames.IndexOf("WEIGHT")]),
+                Gewicht = System.Convert.ToDouble(row[_columnNames.IndexOf("WEIGHT")]),
                 Steuer = "",
                 Bezeichnung = row[_columnNames.IndexOf("PRODUCTTEXT")],
                 Land = row[_columnNames.IndexOf("RCOUNTRY")],
@@ -134,9 +135,9 @@ public class DpdCsvConverter(
         return new Zusatzleistung
         {
             Name = row[_columnNames.IndexOf("PRODUCTTEXT")],
-            Preis = Convert.ToDouble(row[_columnNames.IndexOf("AMOUNT")]),
-            OriginalPreis = Convert.ToDouble(row[_columnNames.IndexOf("AMOUNT")]),
-            ProductNo = Convert.ToInt64(row[_columnNames.IndexOf("PRODUCTNO")])
+            Preis = System.Convert.ToDouble(row[_columnNames.IndexOf("AMOUNT")]),
+            OriginalPreis = System.Convert.ToDouble(row[_columnNames.IndexOf("AMOUNT")]),
+            ProductNo = System.Convert.ToInt64(row[_columnNames.IndexOf("PRODUCTNO")])
         };
     }
 
@@ -304,9 +305,9 @@ public class DpdCsvConverter(
         foreach (var row in _editedData)
         {
             if (row[productNoColumnIndex] != "2100088003")
-                nettoWithoutMwst += Convert.ToDouble(row[amountColumnIndex]);
+                nettoWithoutMwst += System.Convert.ToDouble(row[amountColumnIndex]);
             else
-                nettoWithMwst += Convert.ToDouble(row[amountColumnIndex]);
+                nettoWithMwst += System.Convert.ToDouble(row[amountColumnIndex]);
         }
 
         var mwstWithVorfinanzierung = nettoWithMwst * 0.19;
@@ -373,12 +374,12 @@ public class DpdCsvConverter(
         {
             ContactId = "0",
             GepardKundennummer = ValueAt("CONTRACT", index),
-            BelegNr = Convert.ToInt64(ValueAt("INVOICENO", index)),
+            BelegNr = System.Convert.ToInt64(ValueAt("INVOICENO", index)),
             BelegDatum = ValueAt("INVOICEDATE", index),
             Paketnummer = ValueAt("PARCELNO", index),
             Datum = ValueAt("ISCANDATE", index),
-            Gewicht = string.IsNullOrEmpty(weightRaw) ? 0 : Convert.ToDouble(weightRaw),
-            Nettobetrag = Convert.ToDouble(ValueAt("AMOUNT", index)),
+            Gewicht = string.IsNullOrEmpty(weightRaw) ? 0 : System.Convert.ToDouble(weightRaw),
+            Nettobetrag = System.Convert.ToDouble(ValueAt("AMOUNT", index)),
             Steuer = "J",
             ArtikelNr = string.IsNullOrEmpty(productNoRaw) ? "" : productNoRaw,
             Bezeichnung = ValueAt("PRODUCTTEXT", index),
@@ -402,8 +403,8 @@ public class DpdCsvConverter(
     {
         foreach (var r in _rechnungen)
         {
-            int monat = Convert.ToInt32(GetMonth(r.BelegDatum));
-            int jahr = Convert.ToInt32(r.BelegDatum.Split('.')[2]);
+            int monat = System.Convert.ToInt32(GetMonth(r.BelegDatum));
+            int jahr = System.Convert.ToInt32(r.BelegDatum.Split('.')[2]);
             if (monat == 1)
             {
                 monat = 12;

@@ -118,8 +118,8 @@ public class GlsCsvConverter(
         return new Zusatzleistung
         {
             Name = row[_columnNames.IndexOf("Bezeichnung")],
-            Preis = Convert.ToDouble(row[_columnNames.IndexOf("Nettobetrag")]),
-            ProductNo = Convert.ToInt64(row[_columnNames.IndexOf("Artikel-Nr.")])
+            Preis = System.Convert.ToDouble(row[_columnNames.IndexOf("Nettobetrag")]),
+            ProductNo = System.Convert.ToInt64(row[_columnNames.IndexOf("Artikel-Nr.")])
         };
     }
 
@@ -219,7 +219,7 @@ public class GlsCsvConverter(
                 };
                 kundennummerString = addString + kundennummerString;
             }
-            r.GepardKundennummer = Convert.ToInt64(kundennummerString);
+            r.GepardKundennummer = System.Convert.ToInt64(kundennummerString);
         }
     }
 
@@ -231,12 +231,12 @@ public class GlsCsvConverter(
         {
             ContactId = ValueAt("Kontakt-ID", index),
             GepardKundennummer = ValueAt("Gepard Kundennr.", index),
-            BelegNr = Convert.ToInt64(ValueAt("Beleg-Nr.", index)),
+            BelegNr = System.Convert.ToInt64(ValueAt("Beleg-Nr.", index)),
             BelegDatum = ValueAt("Beleg-Datum", index),
             Paketnummer = ValueAt("Paketnummer", index),
             Datum = ValueAt("Datum", index),
-            Gewicht = string.IsNullOrEmpty(weightRaw) ? 0 : Convert.ToDouble(weightRaw),
-            Nettobetrag = Convert.ToDouble(ValueAt("Nettobetrag", index)),
+            Gewicht = string.IsNullOrEmpty(weightRaw) ? 0 : System.Convert.ToDouble(weightRaw),
+            Nettobetrag = System.Convert.ToDouble(ValueAt("Nettobetrag", index)),
             Steuer = ValueAt("Steuer", index),
             ArtikelNr = string.IsNullOrEmpty(productNoRaw) ? "" : productNoRaw,
             Bezeichnung = ValueAt("Bezeichnung", index),

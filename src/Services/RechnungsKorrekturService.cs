@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using RechnungsManager_V2.Configuration;
-using RechnungsManager_V2.Helper;
 using RechnungsManager_V2.Models;
 using System;
 using System.Collections.Generic;
@@ -27,7 +26,7 @@ namespace RechnungsManager_V2.Services
         {
             _paketServiceId = paketServiceID;
         }
-        public void createRechnungsKorrektur(List<RechnungsKorrektur> rechnungsKorrekturList, bool preview)
+        public void createRechnungsKorrektur(List<RechnungsKorrektur> rechnungsKorrekturList, bool previewData = false)
         {
             this.rechnungsKorrekturList = rechnungsKorrekturList;
             cleanRechnungskorrekturen();
@@ -51,7 +50,7 @@ namespace RechnungsManager_V2.Services
                 previewList.Add(createRechnungsKorrekturCSV(value, rechnungsNummer));
             }
 
-            if (preview == false)
+            if (previewData == false)
             {
                 if (!selectOutputPath()) return;
 

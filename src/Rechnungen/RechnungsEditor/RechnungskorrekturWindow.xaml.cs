@@ -45,7 +45,7 @@ namespace RechnungsManager_V2.Rechnungen.RechnungsEditor
             else
             {
                 EnergieZuschlagPanel.Visibility = Visibility.Visible;
-                EmergencyFuelSurchargeInput.Value = UserSettings.Instance.GetValue("efs");
+                EmergencyFuelSurchargeInput.Value = UserSettings.getDBValue("efs", 0.0);
                 EnergieZuschlagInput.Value = UserSettings.getDBValue("energiezuschlag", 0.0);
             }
 
@@ -67,13 +67,7 @@ namespace RechnungsManager_V2.Rechnungen.RechnungsEditor
         private void SearchPackage_Click(object sender, RoutedEventArgs e)
         {
             var paketnummer = PaketnummerInput.Text;
-            var resultRechnungen = DatabaseService.Instance.SearchRechnungen(paketnummer, _paketServiceId,
-                artikelNr: "",
-                sendungsart: "",
-                deliveryCountryNoEU: false,
-                returnPackage: false,
-                pseudoZolltage: false,
-                search_Kein_automatischer_RE_Erlauben: true);
+            var resultRechnungen = DatabaseService.Instance.SearchRechnungen(paketnummer, _paketServiceId, paketnummerBox: true);
             _lastSearchResults = resultRechnungen.Select(o => new RechnungKorrekturPosition(o)).ToList();
             ShowSearchGrid();
             ShowKorrekturGrid();

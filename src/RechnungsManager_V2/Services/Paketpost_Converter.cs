@@ -1,4 +1,5 @@
 using RechnungsManager_V2.ConvertRechnungen;
+using RechnungsManager_V2.DimensionenManager;
 using RechnungsManager_V2.Models;
 using System;
 using System.Collections.Generic;

@@ -74,7 +74,6 @@ public class RohbetragsKontrolleService
             suffix++;
         }
 
-        ExcelPackage.LicenseContext = LicenseContext.Commercial;
         using var package = new ExcelPackage();
         var worksheet = package.Workbook.Worksheets.Add("RohbetragsKontrollen");
 
