@@ -119,6 +119,7 @@ public class GlsCsvConverter(
         {
             Name = row[_columnNames.IndexOf("Bezeichnung")],
             Preis = System.Convert.ToDouble(row[_columnNames.IndexOf("Nettobetrag")]),
+            OriginalPreis = System.Convert.ToDouble(row[_columnNames.IndexOf("Nettobetrag")]),
             ProductNo = System.Convert.ToInt64(row[_columnNames.IndexOf("Artikel-Nr.")])
         };
     }

@@ -145,7 +145,10 @@ namespace RechnungsManager_V2
 
             // Nur neu laden, wenn tatsächlich gespeichert wurde
             if (window.RechnungGeaendert)
+            {
+                _rechnungen[_rechnungen.IndexOf(selectedRechnung)] = DatabaseService.Instance.GetRechnungById(selectedRechnung.Id);
                 RenderCurrentPage();
+            }
         }
 
         #endregion

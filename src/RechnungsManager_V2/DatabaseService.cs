@@ -517,7 +517,7 @@ WHERE TABLE_NAME = @tableName AND COLUMN_NAME = 'Jahr'";
     public void DeleteZone(string year, int zone, int paketServiceId)
     {
         EnsureOpen();
-        const string sql = "DELETE landzone, zoneprice FROM landzone JOIN zoneprice ON landzone.Zone = zoneprice.Zone AND landzone.paketServiceID = zoneprice.paketServiceID AND landzone.Jahr = zoneprice.Jahr WHERE landzone.Zone = @zone AND landzone.paketServiceID = @paketServiceId AND landzone.Jahr = @year;";
+        const string sql = "DELETE landzone, zoneprice FROM landzone LEFT JOIN zoneprice ON landzone.Zone = zoneprice.Zone AND landzone.paketServiceID = zoneprice.paketServiceID AND landzone.Jahr = zoneprice.Jahr WHERE landzone.Zone = @zone AND landzone.paketServiceID = @paketServiceId AND landzone.Jahr = @year;";
         using var cmd = new MySqlCommand(sql, Connection);
         cmd.Parameters.AddWithValue("@zone", zone);
         cmd.Parameters.AddWithValue("@paketServiceId", paketServiceId);
@@ -886,9 +886,9 @@ VALUES (@gepardKundennummer, @belegNr, @belegDatum, @paketnummer, @datum, @gewic
         cmd.Parameters.AddWithValue("@id", rechnung.Id);
         cmd.Parameters.AddWithValue("@gepardKundennummer", rechnung.GepardKundennummer);
         cmd.Parameters.AddWithValue("@belegNr", rechnung.BelegNr);
-        cmd.Parameters.AddWithValue("@belegDatum", rechnung.BelegDatum);
+        cmd.Parameters.Add("@belegDatum", MySqlDbType.DateTime).Value = ConvertDateOrNull(rechnung.BelegDatum);
         cmd.Parameters.AddWithValue("@paketnummer", rechnung.Paketnummer);
-        cmd.Parameters.AddWithValue("@datum", rechnung.Datum);
+        cmd.Parameters.Add("@datum", MySqlDbType.DateTime).Value = ConvertDateOrNull(rechnung.Datum);
         cmd.Parameters.AddWithValue("@gewicht", rechnung.Gewicht.ToString(CultureInfo.InvariantCulture));
         cmd.Parameters.AddWithValue("@nettobetrag", rechnung.Nettobetrag.ToString(CultureInfo.InvariantCulture));
         cmd.Parameters.AddWithValue("@steuer", rechnung.Steuer);
@@ -1010,7 +1010,7 @@ VALUES
         EnsureOpen();
 
         string sql = kunde.Id != 0
-            ? @"UPDATE kunden SET kundennummer = @kundennummer, firmenname = @firmenname, vorname = @vorname, nachname = @nachname, hausnummer = @hausnummer, strasse = @strasse, pLZ = @plz, ort = @ort, land = @land, email = @email, telefon = @telefon, homepage = @homepage, typ = @typ, bemerkung = @bemerkung, status = @status WHERE kundenID = @kundenId;"
+            ? @"UPDATE kunden SET kundennummer = @kundennummer, firmenname = @firmenname, anrede = @anrede, titel = @titel, vorname = @vorname, nachname = @nachname, hausnummer = @hausnummer, strasse = @strasse, pLZ = @plz, ort = @ort, land = @land, email = @email, telefon = @telefon, homepage = @homepage, typ = @typ, bemerkung = @bemerkung, status = @status WHERE kundenID = @kundenId;"
             : @"INSERT INTO kunden (kundennummer, firmenname, anrede, titel, vorname, nachname, hausnummer, strasse, pLZ, ort, land, email, telefon, homepage, typ, bemerkung, status) VALUES (@kundennummer, @firmenname, @anrede, @titel, @vorname, @nachname, @hausnummer, @strasse, @plz, @ort, @land, @email, @telefon, @homepage, @typ, @bemerkung, @status);";
 
         using var cmd = new MySqlCommand(sql, Connection);

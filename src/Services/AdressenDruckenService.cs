@@ -80,9 +80,12 @@ namespace RechnungsManager_V2.Services
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Fehler beim Öffnen des PDF-Dokuments: " + ex.Message);
+                ZeigeFehler(ex);
             }
         }
+
+        // eigene Methode, damit WPF erst im Fehlerfall geladen wird (der Druck laeuft so auch ohne WPF, z. B. in Tests)
+        private static void ZeigeFehler(Exception ex) => MessageBox.Show("Fehler beim Öffnen des PDF-Dokuments: " + ex.Message);
 
         private static readonly Dictionary<string, string> CountryCodes = new()
         {

@@ -28,24 +28,25 @@ namespace RechnungsManager_V2.Services
         }
         public void createRechnungsKorrektur(List<RechnungsKorrektur> rechnungsKorrekturList, bool previewData = false)
         {
-            this.rechnungsKorrekturList = rechnungsKorrekturList;
+            this.rechnungsKorrekturList = rechnungsKorrekturList.Select(r => new RechnungsKorrektur { Ruecksendung = r.Ruecksendung, kommenstar = r.kommenstar, positions = r.positions.Select(p => p.Clone()).ToList() }).ToList();
             cleanRechnungskorrekturen();
             groupRechnungsKorrekturByBelegNummer();
 
             // keine Korrekturen angewendet!
-            if (rechnungsKorrekturList.Count == 0)
+            if (this.rechnungsKorrekturList.Count == 0)
             {
-                System.Windows.MessageBox.Show("Keine Rechnungskorrekturen vorhanden");
+                Meldung("Keine Rechnungskorrekturen vorhanden");
                 return;
             }
 
             // pro Belegnummer wird EINE Korrektur generiert auf Grundlage der Korrekturen der jeweiligen Stellen
+            int rechnungsNummer = DatabaseService.Instance.GetNumberBelastungsanzeige();
             foreach (KeyValuePair<long, List<RechnungsKorrektur>> entry in rechnungsKorrekturBelegNummerList)
             {
                 var key = entry.Key;
                 var value = entry.Value;
 
-                int rechnungsNummer = DatabaseService.Instance.GetNumberBelastungsanzeige() + 1;
+                rechnungsNummer++;
 
                 previewList.Add(createRechnungsKorrekturCSV(value, rechnungsNummer));
             }
@@ -64,6 +65,9 @@ namespace RechnungsManager_V2.Services
                     UseShellExecute = true
                 });
             }
+
+            // eigene Methode, damit WPF erst beim Aufruf geladen wird (die Vorschau laeuft so auch ohne WPF, z. B. in Tests)
+            static void Meldung(string text) => System.Windows.MessageBox.Show(text);
         }
 
         private string saveCSVFile(RechnungsKorrekturCsvPreview preview)

@@ -27,7 +27,7 @@ public class StartTests
     {
         OriginalRechnung Zeile(string paketnummer, string belegDatum, double betrag) => new()
         {
-            ContactId = "7001", GepardKundennummer = "5550001", BelegNr = 90551, BelegDatum = belegDatum,
+            ContactId = "7001", GepardKundennummer = "7770001", BelegNr = 90551, BelegDatum = belegDatum,
             Paketnummer = paketnummer, Datum = belegDatum, Gewicht = 2.5, Nettobetrag = betrag, Steuer = "J",
             ArtikelNr = "31100", Bezeichnung = "Paket", Land = "DE", Plz = "55501", Ort = "Mainz",
             Strasse = "Hauptstr.", Hausnummer = "1", Empfaengername = "Start Test",
@@ -40,9 +40,10 @@ public class StartTests
         Assert.Equal(["555000111", "555000222"], allGls.Select(r => r.Paketnummer).Order());
         Assert.Equal(4.1, allGls.Single(r => r.Paketnummer == "555000111").Nettobetrag);
 
-        // Nur das Feld Paketnummer: die Kundennummer 5550001 zaehlt dann nicht mehr.
+        // Nur das Feld Paketnummer: die Kundennummer 7770001 zaehlt dann nicht mehr.
         Assert.Single(DatabaseService.Instance.SearchRechnungen("555000222", 0, paketnummerBox: true));
-        Assert.Empty(DatabaseService.Instance.SearchRechnungen("5550001", 0, paketnummerBox: true));
+        Assert.Equal(2, DatabaseService.Instance.SearchRechnungen("7770001", 0).Count);
+        Assert.Empty(DatabaseService.Instance.SearchRechnungen("7770001", 0, paketnummerBox: true));
 
         Assert.Equal("555000333", DatabaseService.Instance.SearchRechnungen("5550", 1).Single().Paketnummer);
 
