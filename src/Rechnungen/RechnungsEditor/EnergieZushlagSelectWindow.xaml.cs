@@ -8,8 +8,9 @@ namespace RechnungsManager_V2.Rechnungen.RechnungsEditor
     // Auswahl der Positionen, auf die ein Energiezuschlag / Emergency Fuel berechnet wird.
     public partial class EnergieZushlagSelectWindow : Window
     {
-        // Artikelnummern der Zuschlagspositionen (wie im RechnungskorrekturWindow), werden nicht angeboten.
-        private static readonly string[] ZuschlagArtikelNr = { "1000", "2100000846" };
+        // Die Zuschlagspositionen selbst werden nicht angeboten.
+        private static readonly string[] ZuschlagArtikelNr =
+            { RechnungskorrekturWindow.ArtikelNrEnergiezuschlag, RechnungskorrekturWindow.ArtikelNrEmergencyFuel };
 
         private readonly List<SelectableRechnung> _positionen;
 

@@ -14,8 +14,8 @@ namespace RechnungsManager_V2.Rechnungen.RechnungsEditor
 {
     public partial class RechnungskorrekturWindow : Window
     {
-        private const string ArtikelNrEnergiezuschlag = "1000";
-        private const string ArtikelNrEmergencyFuel = "2100000846";
+        internal const string ArtikelNrEnergiezuschlag = "1000";
+        internal const string ArtikelNrEmergencyFuel = "2100000846";
 
         private readonly int _paketServiceId;
         private readonly List<RechnungsKorrektur> _batches = new();
