@@ -69,7 +69,7 @@ CREATE TABLE kundennummer (
 ) DEFAULT CHARSET = utf8mb4;
 
 CREATE TABLE kundentypen (
-    Typ VARCHAR(255) PRIMARY KEY
+    Typ VARCHAR(255)
 ) DEFAULT CHARSET = utf8mb4;
 
 CREATE TABLE kunden (

@@ -60,7 +60,15 @@ namespace RechnungsManager_V2.Rechnungen
             _rechnung.Hausnummer = HausnummerInput.Text;
             _rechnung.Empfaengername = EmpfaengernameInput.Text;
 
-            DatabaseService.Instance.UpdateRechnung(_rechnung, _paketServiceId);
+            try
+            {
+                DatabaseService.Instance.UpdateRechnung(_rechnung, _paketServiceId);
+            }
+            catch (FormatException)
+            {
+                MessageBox.Show("Bitte ein gültiges Datum für Beleg-Datum und Datum eingeben.");
+                return;
+            }
             RechnungGeaendert = true;
             Close();
         }

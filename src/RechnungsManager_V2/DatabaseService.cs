@@ -1378,7 +1378,7 @@ VALUES
         {
             conditions.Add(@"(k.kundennummer LIKE @queryKey OR k.firmenname LIKE @modifyInput OR k.vorname LIKE @queryKey OR k.nachname LIKE @queryKey OR k.hausnummer LIKE @queryKey OR k.strasse LIKE @queryKey OR k.ort LIKE @queryKey OR k.email LIKE @queryKey OR k.telefon LIKE @queryKey OR k.typ LIKE @queryKey)");
             parameters.Add(new MySqlParameter("@queryKey", $"%{queryKey}%"));
-            parameters.Add(new MySqlParameter("@modifyInput", $"%{queryKey}%"));
+            parameters.Add(new MySqlParameter("@modifyInput", ModifyInput(queryKey)));
 
             if (kundenStatus == 0)
                 conditions.Add("k.kundennummer = 0");

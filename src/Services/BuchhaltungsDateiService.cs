@@ -21,6 +21,7 @@ namespace RechnungsManager_V2.Services
                 // Erste Zeile ist die Kopfzeile.
                 var zeilen = File.ReadAllLines(pfad, Encoding.GetEncoding("ISO-8859-1"))
                     .Skip(1)
+                    .Where(zeile => !string.IsNullOrWhiteSpace(zeile))
                     .Select(zeile => zeile.Split(';'))
                     .ToList();
 

@@ -16,7 +16,7 @@ public static class KundenCsvImportService
 
         var properties = lines[0].Split(';').Select(header => typeof(Kunde).GetProperty(header)).ToArray();
 
-        foreach (var line in lines.Skip(1))
+        foreach (var line in lines.Skip(1).Where(line => !string.IsNullOrWhiteSpace(line)))
         {
             var values = line.Split(';');
             var kunde = new Kunde();

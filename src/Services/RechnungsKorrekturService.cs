@@ -26,7 +26,7 @@ namespace RechnungsManager_V2.Services
         {
             _paketServiceId = paketServiceID;
         }
-        public void createRechnungsKorrektur(List<RechnungsKorrektur> rechnungsKorrekturList, bool previewData = false)
+        public void createRechnungsKorrektur(List<RechnungsKorrektur> rechnungsKorrekturList, bool previewData = false, bool createPdf = false)
         {
             this.rechnungsKorrekturList = rechnungsKorrekturList.Select(r => new RechnungsKorrektur { Ruecksendung = r.Ruecksendung, kommenstar = r.kommenstar, positions = r.positions.Select(p => p.Clone()).ToList() }).ToList();
             cleanRechnungskorrekturen();
@@ -56,7 +56,7 @@ namespace RechnungsManager_V2.Services
                 if (!selectOutputPath()) return;
 
                 previewList.ForEach(csvPreview => {
-                    saveCSVFile(csvPreview);
+                    saveCSVFile(csvPreview, createPdf);
                 });
 
                 Process.Start(new ProcessStartInfo
@@ -70,12 +70,14 @@ namespace RechnungsManager_V2.Services
             static void Meldung(string text) => System.Windows.MessageBox.Show(text);
         }
 
-        private string saveCSVFile(RechnungsKorrekturCsvPreview preview)
+        private string saveCSVFile(RechnungsKorrekturCsvPreview preview, bool createPdf)
         {
             var fi = ResolveFileInfo(folderPath, preview.Rechnungsnummer, preview.RechnungsMonth, preview.Kundennummer);
             File.WriteAllText(fi.FullName, preview.Content, Encoding.UTF8);
 
             DatabaseService.Instance.SetNumberBelastungsanzeige(preview.Rechnungsnummer);
+
+            if (!createPdf) return fi.FullName;
 
             var pdfRechnungskontrolleService = new PdfRechnungskontrolleService();
             pdfRechnungskontrolleService.ProcessAllPdf(fi.FullName, folderPath);

@@ -129,6 +129,7 @@ public partial class MarketingWindow : Window
     private void Einstellungen_Click(object sender, RoutedEventArgs e)
     {
         new MarketingSettingsWindow { Owner = this }.ShowDialog();
+        _werbeaktionen = null;
         LoadKundenTypen();
     }
 

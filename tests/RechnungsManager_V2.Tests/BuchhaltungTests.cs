@@ -22,7 +22,7 @@ public class BuchhaltungTests
         File.WriteAllLines(erste, [GlsKopf,
             Zeile("8063001", "6300001", "15.03.2063", "206300000001", "4,10"),
             Zeile("8063001", "6300001", "15.03.2063", "206300000002", "1.234,56"),
-            Zeile("8063001", "6300001", "15.03.2063", "206300000003", "-0,66")], Encoding.Latin1);
+            Zeile("8063001", "6300001", "15.03.2063", "206300000003", "-0,66"), ""], Encoding.Latin1);
         File.WriteAllLines(leer, [GlsKopf], Encoding.Latin1);
         File.WriteAllLines(zweite, [GlsKopf, Zeile("8063002", "6300002", "15.04.2063", "206300000004", "7,5")], Encoding.Latin1);
 

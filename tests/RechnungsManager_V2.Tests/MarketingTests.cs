@@ -49,6 +49,10 @@ public class MarketingTests
         Assert.Equal(["MktTestSuche Alpha"], Suche(email: 1));
         Assert.Equal(["MktTestSuche Alpha"], Suche(aktionStatus: 2));
         Assert.Equal(["MktTestSuche Beta"], Suche(aktionStatus: 1));
+
+        // Firmenname mit Bindestrich, gesucht mit Leerzeichen
+        Anlegen(new Kunde { Firmenname = "Müller MktTestKfz-Teile GmbH" });
+        Assert.Equal(["Müller MktTestKfz-Teile GmbH"], Db.SearchKunden("MktTestKfz Teile").Select(k => k.Firmenname));
     }
 
     [Fact]
@@ -133,7 +137,7 @@ public class MarketingTests
         File.WriteAllText(file,
             "Firmenname;Anrede;Nachname;Strasse;Hausnummer;Plz;Ort;Land;Email;Kundennummer;Unbekannt\n" +
             "MktTestCsv Müller;Herr;Müller;Hauptstraße;5;80331;München;DE;mkttest.csv.mueller@example.test;4711;x\n" +
-            "MktTestCsv Vorhanden;;;;;;;;mkttest.csv.vorhanden@example.test;;\n", Encoding.Latin1);
+            "MktTestCsv Vorhanden;;;;;;;;mkttest.csv.vorhanden@example.test;;\n\n", Encoding.Latin1);
 
         var kunden = KundenCsvImportService.ReadKunden(file);
 

@@ -294,7 +294,7 @@ namespace RechnungsManager_V2.Rechnungen.RechnungsEditor
         private void CreateRechnungskontrolle_Click(object sender, RoutedEventArgs e)
         {
             var service = new RechnungsKorrekturService(_paketServiceId);
-            service.createRechnungsKorrektur(_batches);
+            service.createRechnungsKorrektur(_batches, createPdf: CreatePdfCheckBox.IsChecked == true);
         }
 
         private void UpdatePreview_Click(object sender, RoutedEventArgs e)
