@@ -60,6 +60,10 @@ namespace RechnungsManager_V2
         private void PaketServiceComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             _paketServiceId = PaketServiceComboBox.SelectedIndex;
+
+            // Die gelisteten Rechnungen gehoeren zum vorher gewaehlten Paketdienst.
+            _rechnungen = new List<OriginalRechnung>();
+            RenderCurrentPage();
         }
 
         private void SearchRechnungen()

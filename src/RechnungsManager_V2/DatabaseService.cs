@@ -1037,6 +1037,8 @@ VALUES
         try
         {
             cmd.ExecuteNonQuery();
+            if (kunde.Id == 0)
+                kunde.Id = (int)cmd.LastInsertedId;
             return "Kunde erfolgreich in DB eingetragen";
         }
         catch (MySqlException)
@@ -1240,11 +1242,14 @@ VALUES
         catch (MySqlException) { return "Fehler beim Eintragen in die DB"; }
     }
 
-    public void SaveKunden(List<Kunde> kunden)
+    // Gibt null zurueck, wenn alle Kunden gespeichert sind, sonst die Fehlermeldung.
+    public string SaveKunden(List<Kunde> kunden)
     {
         foreach (var k in kunden)
         {
-            InsertOrUpdateKunde(k);
+            var meldung = InsertOrUpdateKunde(k);
+            if (meldung != "Kunde erfolgreich in DB eingetragen")
+                return meldung;
             foreach (var w in k.Werbeaktionen)
             {
                 if (w.Deletet)
@@ -1255,6 +1260,7 @@ VALUES
                     InsertKundeWerbeaktion(k.Id, w.WerbeaktionId, w.Datum);
             }
         }
+        return null;
     }
 
     public void DeactivateKunden(List<int> kundenIds)

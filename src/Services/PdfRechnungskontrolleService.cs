@@ -55,6 +55,7 @@ namespace RechnungsManager_V2.Services
             catch (Exception ex)
             {
                 Console.WriteLine("Fehler beim Lesen der Datei: " + ex.Message);
+                throw;
             }
 
             return data;

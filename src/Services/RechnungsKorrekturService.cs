@@ -28,6 +28,7 @@ namespace RechnungsManager_V2.Services
         }
         public void createRechnungsKorrektur(List<RechnungsKorrektur> rechnungsKorrekturList, bool previewData = false, bool createPdf = false)
         {
+            previewList.Clear();
             this.rechnungsKorrekturList = rechnungsKorrekturList.Select(r => new RechnungsKorrektur { Ruecksendung = r.Ruecksendung, kommenstar = r.kommenstar, positions = r.positions.Select(p => p.Clone()).ToList() }).ToList();
             cleanRechnungskorrekturen();
             groupRechnungsKorrekturByBelegNummer();
@@ -108,6 +109,8 @@ namespace RechnungsManager_V2.Services
             // Belegdaten auf die Werte der ersten Position gesetzt.
             foreach (var r in rechnungsKorrekturList)
             {
+                UpdateRechnungsDate(r.positions);
+
                 r.GepardKundennummer = r.positions[0].GepardKundennummer;
                 r.ContactId = r.positions[0].ContactId;
                 r.BelegNr = r.positions[0].BelegNr;
@@ -118,8 +121,6 @@ namespace RechnungsManager_V2.Services
 
                 // Anführungszeichen, damit der Kommentar eine Zelle bleibt
                 if (r.kommenstar.Contains("<BR>") || r.kommenstar.Contains(';')) r.kommenstar = "\"" + r.kommenstar + "\"";
-
-                UpdateRechnungsDate(r.positions);
             }
         }
 

@@ -108,7 +108,13 @@ public partial class KundenBearbeitenWindow : Window
 
         var list = new List<Kunde> {_kunde};
         
-        DatabaseService.Instance.SaveKunden(list);
+        var fehler = DatabaseService.Instance.SaveKunden(list);
+        if (fehler != null)
+        {
+            _kunde.Werbeaktionen.RemoveAll(w => w.Deletet);
+            MessageBox.Show(fehler);
+            return;
+        }
 
         KundeGeaendert = true;
         

@@ -46,7 +46,7 @@ namespace RechnungsManager_V2.Marketing
 
         private void ShowKunden()
         {
-            KundenGrid.ItemsSource = _kunden;
+            KundenGrid.ItemsSource = _kunden.ToList();
         }
 
         private void ShowNewKunde()
@@ -88,6 +88,7 @@ namespace RechnungsManager_V2.Marketing
             bearbeitenWindow.ShowDialog();
             
             //refresh Grid
+            _kunden[_kunden.IndexOf(kunde)] = DatabaseService.Instance.GetKunde(kunde.Id) ?? kunde;
             _kunden.RemoveAll(k => !DatabaseService.Instance.CheckKundeExisting(k.Id));
             ShowKunden();
         }

@@ -81,6 +81,21 @@ public class KonvertierungTests
             "SELECT COUNT(*) FROM rechnungen WHERE paketnummer LIKE '8100000000%' AND paketServiceID = 0")));
         Assert.True(files[0].Status);
         Assert.False(files[0].HasError);
+
+        // Ist die CSV gesperrt (in einem anderen Programm offen), entsteht kein leeres PDF.
+        string csv = Path.Combine(aus, "1_03_8123.csv"), pdf = Path.Combine(aus, "1_03_8123.pdf");
+        File.Delete(pdf);
+        using (File.Open(csv, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => new PdfConverter(csv, aus).ProcessAllPdf());
+        Assert.False(File.Exists(pdf));
+
+        // Laesst sich das PDF der Kundenrechnung nicht schreiben, ist die Datei fehlerhaft statt erledigt.
+        string aus2 = NeuerOrdner();
+        ObservableCollection<CSVFile> nochmal = [new CSVFile("original.csv", files[0].Path, 0)];
+        using (File.Open(Path.Combine(aus2, "1_03_8123.pdf"), FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+            new GlsCsvConverter("2081", nochmal, aus2, insertDatabase: false, editPriceManually: false, null, editData: true).Convert();
+        Assert.False(nochmal[0].Status);
+        Assert.True(nochmal[0].HasError);
     }
 
     [Fact]
@@ -134,6 +149,8 @@ public class KonvertierungTests
             Dpd("8,2100000000001E+13", "2100000010", "5,00", "DPD Classic", "Anna A"),   // Excel-Exponentialschreibweise
             "8208201;82082001;10.03.2082;VK8208;82100000000002;2100000010;6,00;01.03.2082;2,5;DPD Classic;DE;DE;50667;Köln"); // weniger Spalten
 
+        files.Add(new CSVFile("fehlt.csv", Path.Combine(ordner, "fehlt.csv"), 0));
+
         new DpdCsvConverter("2082", files, ordner, 0.2, 0.04, insertDatabase: true, editPriceManually: false, null, editData: false).Convert();
 
         Assert.Equal(1L, Convert.ToInt64(TestDatabase.Scalar("SELECT COUNT(*) FROM rechnungen WHERE paketnummer = '82100000000001' AND paketServiceID = 1")));
@@ -141,6 +158,9 @@ public class KonvertierungTests
         Assert.Equal(new[] { files[0].Path }, Directory.GetFiles(ordner, "*.csv"));
         Assert.False(Directory.Exists(Path.Combine(ordner, "Rechnungskontrolle")));
         Assert.True(files[0].Status);
+        // Die fehlende Datei wird nicht als verarbeitet markiert.
+        Assert.False(files[1].Status);
+        Assert.True(files[1].HasError);
     }
 
     [Fact]
@@ -158,6 +178,12 @@ public class KonvertierungTests
 
         new PdfRechnungskontrolleService().ProcessAllPdf(Path.Combine(aus, "DPD"), aus);
         Assert.Equal("%PDF", File.ReadAllText(Path.Combine(aus, "Rechnungskontrolle_1_02_8282.pdf"))[..4]);
+
+        // Eine gesperrte CSV wird gemeldet statt als leeres PDF ausgegeben.
+        File.Delete(Path.Combine(aus, "Rechnungskontrolle_1_02_8282.pdf"));
+        using (File.Open(csv, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => new PdfRechnungskontrolleService().ProcessAllPdf(csv, aus));
+        Assert.False(File.Exists(Path.Combine(aus, "Rechnungskontrolle_1_02_8282.pdf")));
     }
 
     [Fact]

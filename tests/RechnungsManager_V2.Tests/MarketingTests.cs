@@ -75,12 +75,24 @@ public class MarketingTests
         bearbeitet.Edit = true;
         kunde.Werbeaktionen.Single(w => w.WerbeaktionId == weg).Deletet = true;
         kunde.Werbeaktionen.Add(new Werbeaktion { Id = 0, WerbeaktionId = neu, Name = "MktTestBearbeiten Neu", Datum = "2024-06-01" });
-        Db.SaveKunden([kunde]);
+        Assert.Null(Db.SaveKunden([kunde]));
 
         var gespeichert = Db.GetKunde(id);
         Assert.Equal(("Frau", "Dr.", "Neu"), (gespeichert.Anrede, gespeichert.Titel, gespeichert.Nachname));
         Assert.Equal(["MktTestBearbeiten Bleibt 01.07.2024", "MktTestBearbeiten Neu 01.06.2024"],
             gespeichert.Werbeaktionen.Select(w => $"{w.Name} {w.Datum}").Order());
+
+        // Schlaegt das Speichern des Kunden fehl, werden keine Werbeaktionen geschrieben.
+        gespeichert.Homepage = "https://www.example.test/" + new string('x', 240);
+        gespeichert.Werbeaktionen.Add(new Werbeaktion { Id = 0, WerbeaktionId = weg, Name = "MktTestBearbeiten Weg", Datum = "2024-08-01" });
+        Assert.Equal("Fehler beim Eintragen in die DB", Db.SaveKunden([gespeichert]));
+        Assert.Equal(2, Db.GetKunde(id).Werbeaktionen.Count);
+
+        // Ein neuer Kunde bekommt seine Werbeaktion unter der vergebenen ID.
+        var neuerKunde = new Kunde { Firmenname = "MktTestBearbeiten Neukunde", Werbeaktionen = [new Werbeaktion { Id = 0, WerbeaktionId = neu, Name = "MktTestBearbeiten Neu", Datum = "2024-09-01" }] };
+        Assert.Null(Db.SaveKunden([neuerKunde]));
+        Assert.Equal("MktTestBearbeiten Neu 01.09.2024", Db.GetKunde(neuerKunde.Id).Werbeaktionen.Select(w => $"{w.Name} {w.Datum}").Single());
+        Assert.Equal(0L, Convert.ToInt64(TestDatabase.Scalar("SELECT COUNT(*) FROM kunden_werbeaktionen WHERE kunden_ID = 0")));
 
         Db.DeleteKunde(id);
         Assert.False(Db.CheckKundeExisting(id));

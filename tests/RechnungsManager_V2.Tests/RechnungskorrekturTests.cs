@@ -43,13 +43,13 @@ public class RechnungskorrekturTests
 
         Assert.Equal(new[]
         {
-            ";;;;;;Kd.-Nr.;6660001", ";;;;;;Versandstelle;66001", ";;;;;;Beleg-Nr.;9106001", ";;;;;;Belegdatum;15.03.2091",
+            ";;;;;;Kd.-Nr.;6660001", ";;;;;;Versandstelle;66001", ";;;;;;Beleg-Nr.;9106001", ";;;;;;Belegdatum;28.02.2091", // letzter Tag des Vormonats
             ";;;;;;;", $"Belastungsanzeige;BA16-{nummer + 1};;;;;;", "Falsches Gewicht;;;;;;;", ";;;;;;;", ";;;;;;;",
             "Bezeichnung;Paketnummer;Artikelnummer;;St.-Basis;St.%;;brutto EUR", ";;;;;;;",
             "Paket;RK6GLS0001;31100;;-6,50;0%;;-6,50", "Zuschlag;RK6GLS0001;31101;;-3,20;0%;;-3,20",
             ";;;;;;;", "Summe;;;;;;;-9,70", ";;;;;;;", ".;;;;;;;", ".;;;;;;;", ".;;;;;;;", "Gesamtsumme;;;;;;;-9,70",
         }, Zeilen(preview));
-        Assert.Equal((nummer + 1, "03", "6660001", 9106001L, -9.7), (preview.Rechnungsnummer, preview.RechnungsMonth, preview.Kundennummer, preview.BelegNr, Math.Round(preview.Gesamtsumme, 2)));
+        Assert.Equal((nummer + 1, "02", "6660001", 9106001L, -9.7), (preview.Rechnungsnummer, preview.RechnungsMonth, preview.Kundennummer, preview.BelegNr, Math.Round(preview.Gesamtsumme, 2)));
 
         var dpd = Vorschau(1, [new RechnungsKorrektur { kommenstar = "Doppelt berechnet", positions = Positionen(1, "RK6DPD0001", 9106002, "15.03.2091", 10) }]);
         var zeilen = Zeilen(Assert.Single(dpd));
@@ -68,11 +68,14 @@ public class RechnungskorrekturTests
             new(),
         };
 
-        var erste = Assert.Single(Vorschau(0, batches)).Content;
-        var zweite = Assert.Single(Vorschau(0, batches)).Content;
+        var service = new RechnungsKorrekturService(0);
+        service.createRechnungsKorrektur(batches, previewData: true);
+        var erste = Assert.Single(service.previewList).Content;
+        service.createRechnungsKorrektur(batches, previewData: true);
+        var zweite = Assert.Single(service.previewList).Content;
 
         Assert.Equal(erste, zweite);
-        Assert.Contains(";;;;;;Belegdatum;10.01.2091\n", zweite);
+        Assert.Contains(";;;;;;Belegdatum;31.12.2090\n", zweite);
         Assert.Contains("\n\"Zustellung verspaetet;<BR>Paket beschaedigt\";;;;;;;\n", zweite);
         // Die Batches des Fensters bleiben, wie sie waren.
         Assert.Equal(2, batches.Count);

@@ -452,6 +452,10 @@ namespace RechnungsManager_V2.ConvertRechnungen
             {
                 new PdfRechnungskontrolleService().ProcessAllPdf(inputPath, _outputPath);
             }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Fehler beim Erstellen der PDF: " + ex.Message);
+            }
             finally
             {
                 Mouse.OverrideCursor = null;

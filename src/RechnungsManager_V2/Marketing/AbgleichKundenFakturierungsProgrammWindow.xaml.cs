@@ -79,49 +79,58 @@ namespace RechnungsManager_V2.Marketing
 
             Mouse.OverrideCursor = Cursors.Wait;
 
-            ReadExcelFile();
-
-            int emailIdx = _headers.IndexOf("EMAIL");
-            int knrIdx = _headers.IndexOf("KUNDENNR");
-            int katIdx = _headers.IndexOf("Kategorien");
-
             var kunden = new List<Kunde>();
 
-            foreach (var row in _data)
+            try
             {
-                if (emailIdx >= 0 && knrIdx >= 0 && !string.IsNullOrWhiteSpace(row[knrIdx]))
+                ReadExcelFile();
+
+                int emailIdx = _headers.IndexOf("EMAIL");
+                int knrIdx = _headers.IndexOf("KUNDENNR");
+                int katIdx = _headers.IndexOf("Kategorien");
+
+                foreach (var row in _data)
                 {
-                    string kat = katIdx >= 0 ? row[katIdx] : "";
-                    if (kat == "Lieferant") continue;
-
-                    string email = row[emailIdx];
-                    if (string.IsNullOrWhiteSpace(email)) continue;
-
-                    if (!int.TryParse(row[knrIdx], out int knr))
-                        continue;
-
-                    kunden.Add(new Kunde
+                    if (emailIdx >= 0 && knrIdx >= 0 && !string.IsNullOrWhiteSpace(row[knrIdx]))
                     {
-                        Email = email,
-                        Kundennummer = knr
-                    });
+                        string kat = katIdx >= 0 ? row[katIdx] : "";
+                        if (kat == "Lieferant") continue;
+
+                        string email = row[emailIdx];
+                        if (string.IsNullOrWhiteSpace(email)) continue;
+
+                        if (!int.TryParse(row[knrIdx], out int knr))
+                            continue;
+
+                        kunden.Add(new Kunde
+                        {
+                            Email = email,
+                            Kundennummer = knr
+                        });
+                    }
+                }
+
+                foreach (var kunde in kunden)
+                {
+                    var search = new Kunde
+                    {
+                        Email = kunde.Email
+                    };
+
+                    var results = DatabaseService.Instance.FindKunde(search);
+
+                    foreach(var res in results)
+                    {
+                        res.Kundennummer = kunde.Kundennummer;
+                        DatabaseService.Instance.InsertOrUpdateKunde(res);
+                    }
                 }
             }
-
-            foreach (var kunde in kunden)
+            catch (Exception ex)
             {
-                var search = new Kunde
-                {
-                    Email = kunde.Email
-                };
-
-                var results = DatabaseService.Instance.FindKunde(search);
-
-                foreach(var res in results)
-                {
-                    res.Kundennummer = kunde.Kundennummer;
-                    DatabaseService.Instance.InsertOrUpdateKunde(res);
-                }
+                Mouse.OverrideCursor = null;
+                MessageBox.Show("Fehler beim Abgleich: " + ex.Message);
+                return;
             }
 
             Mouse.OverrideCursor = null;

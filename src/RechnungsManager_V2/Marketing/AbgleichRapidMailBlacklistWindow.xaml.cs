@@ -42,34 +42,44 @@ namespace RechnungsManager_V2.Marketing
 
             Mouse.OverrideCursor = Cursors.Wait;
 
-            List<string> emails = new();
-
-            foreach (var line in File.ReadAllLines(_selectedCsvPath))
-            {
-                if (!string.IsNullOrWhiteSpace(line))
-                {
-                    var parts = line.Split(';');
-                    string email = parts[0].Trim();
-                    if (!string.IsNullOrWhiteSpace(email)) emails.Add(email);
-                }
-            }
-
             var kunden = new List<Kunde>();
 
-            foreach (var email in emails)
+            try
             {
-                var search = new Kunde
-                {
-                    Email = email
-                };
+                List<string> emails = new();
 
-                var results = DatabaseService.Instance.FindKunde(search);
-                kunden.AddRange(results);
+                foreach (var line in File.ReadAllLines(_selectedCsvPath))
+                {
+                    if (!string.IsNullOrWhiteSpace(line))
+                    {
+                        var parts = line.Split(';');
+                        string email = parts[0].Trim();
+                        if (!string.IsNullOrWhiteSpace(email)) emails.Add(email);
+                    }
+                }
+
+                foreach (var email in emails)
+                {
+                    var search = new Kunde
+                    {
+                        Email = email
+                    };
+
+                    var results = DatabaseService.Instance.FindKunde(search);
+                    kunden.AddRange(results);
+                }
+
+                var ids = kunden.Select(k => k.Id).ToList();
+
+                DatabaseService.Instance.DeactivateKunden(ids);
+            }
+            catch (Exception ex)
+            {
+                Mouse.OverrideCursor = null;
+                MessageBox.Show("Fehler beim Abgleich: " + ex.Message);
+                return;
             }
 
-            var ids = kunden.Select(k => k.Id).ToList();
-
-            DatabaseService.Instance.DeactivateKunden(ids);
             Mouse.OverrideCursor = null;
             MessageBox.Show($"Es wurden {kunden.Count} Kunden deaktiviert.");
             this.DialogResult = true;

@@ -103,7 +103,7 @@ namespace RechnungsManager_V2.Services
                 }
                 catch
                 {
-                    csvFile.setError(ErrorCode.NONE);
+                    csvFile.setError(ErrorCode.INVALID_CSV);
                     Console.WriteLine("Fehler beim Verarbeiten der Datei");
                 }
             }
@@ -156,6 +156,7 @@ namespace RechnungsManager_V2.Services
             catch (Exception ex)
             {
                 Console.WriteLine("Fehler beim Lesen der Datei: " + ex.Message);
+                throw;
             }
         }
 
@@ -454,6 +455,7 @@ namespace RechnungsManager_V2.Services
             catch (Exception ex)
             {
                 Console.WriteLine("Fehler beim Schreiben der Datei: " + ex.Message);
+                throw;
             }
         }
 

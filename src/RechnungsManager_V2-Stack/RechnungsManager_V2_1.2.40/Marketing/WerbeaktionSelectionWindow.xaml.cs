@@ -22,7 +22,9 @@ namespace RechnungsManager_V2.Marketing
 
         private void ShowWerbeaktionen()
         {
+            var selectedIndex = WerbeaktionListBox.SelectedIndex;
             WerbeaktionListBox.ItemsSource = WerbeAktionList.Select(w => new WerbeaktionRow(w)).ToList();
+            WerbeaktionListBox.SelectedIndex = selectedIndex;
         }
 
         private void WerbeaktionListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -4,5 +4,6 @@ namespace RechnungsManager_V2.Models
     public static class ErrorCode
     {
         public const int NONE = 0;
+        public const int INVALID_CSV = 4;
     }
 }
