@@ -150,8 +150,8 @@ namespace RechnungsManager_V2.ConvertRechnungen
 
         private void AddYear_Click(object sender, RoutedEventArgs e)
         {
-            var year = new AddYearWindow(_paketServiceId) { Owner = this };
-            if (year.ShowDialog() == true)
+            var dialog = new AddYearWindow(_paketServiceId) { Owner = this };
+            if (dialog.ShowDialog() == true)
             {
                 LoadYears();
                 RefreshLandZoneGrid();
@@ -494,10 +494,10 @@ namespace RechnungsManager_V2.ConvertRechnungen
 
         private void AddArbeitsverzeichnis_Click(object sender, RoutedEventArgs e)
         {
-            var addvW = new AddWorkingDirectoryWindow();
-            addvW.Show();
+            var dialog = new AddWorkingDirectoryWindow();
+            dialog.Show();
 
-            addvW.Closed += (_, _) =>
+            dialog.Closed += (_, _) =>
             {
                 ReloadWorkingDirectorys();
             };

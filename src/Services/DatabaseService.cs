@@ -355,14 +355,14 @@ WHERE TABLE_NAME = @tableName AND COLUMN_NAME = 'Jahr'";
         {
             cmd.Parameters.AddWithValue("@searchKey", $"%{searchKey}%");
             bool anyChecked = nettobetragBox || kundennummerBox || belegnummerBox || paketnummerBox || plzBox || landBox;
-            var unchecked_ = new List<string>();
-            if (!anyChecked || nettobetragBox) unchecked_.Add("nettobetrag LIKE @searchKey");
-            if (!anyChecked || kundennummerBox) unchecked_.Add("gepardKundennummer LIKE @searchKey");
-            if (!anyChecked || belegnummerBox) unchecked_.Add("belegNr LIKE @searchKey");
-            if (!anyChecked || paketnummerBox) unchecked_.Add("paketnummer LIKE @searchKey");
-            if (!anyChecked || plzBox) unchecked_.Add("plz LIKE @searchKey");
-            if (!anyChecked || landBox) unchecked_.Add("land LIKE @searchKey");
-            conditions.Add("(" + string.Join(" OR ", unchecked_) + ")");
+            var searchConditions = new List<string>();
+            if (!anyChecked || nettobetragBox) searchConditions.Add("nettobetrag LIKE @searchKey");
+            if (!anyChecked || kundennummerBox) searchConditions.Add("gepardKundennummer LIKE @searchKey");
+            if (!anyChecked || belegnummerBox) searchConditions.Add("belegNr LIKE @searchKey");
+            if (!anyChecked || paketnummerBox) searchConditions.Add("paketnummer LIKE @searchKey");
+            if (!anyChecked || plzBox) searchConditions.Add("plz LIKE @searchKey");
+            if (!anyChecked || landBox) searchConditions.Add("land LIKE @searchKey");
+            conditions.Add("(" + string.Join(" OR ", searchConditions) + ")");
         }
 
         if (!string.IsNullOrEmpty(startDatum) && !string.IsNullOrEmpty(endDatum))

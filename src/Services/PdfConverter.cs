@@ -145,8 +145,8 @@ namespace RechnungsManager_V2.Services
 
         private void GeneratePdf(string path)
         {
-            List<string> _headers = new List<string>(_columnNames);   // Header (Spaltennamen)
-            List<List<string>> _rows = _data.Select(row => new List<string>(row)).ToList();  // Kopie der Zeilen
+            List<string> headers = new List<string>(_columnNames);   // Header (Spaltennamen)
+            List<List<string>> rows = _data.Select(row => new List<string>(row)).ToList();  // Kopie der Zeilen
 
             BaseFont baseFont = BaseFont.CreateFont(@"c:\windows\fonts\arial.ttf", BaseFont.CP1252, BaseFont.NOT_EMBEDDED); // Arial statt Helvetica, da Helvetica keine € unterstuetzt.  
 
@@ -174,45 +174,45 @@ namespace RechnungsManager_V2.Services
             doc.Add(new Paragraph(" "));
             doc.Add(new Paragraph(" "));
 
-            int issueMarkerIndex = _headers.IndexOf("Issue Marker");
-            if (issueMarkerIndex != -1) _headers.RemoveAt(issueMarkerIndex);
+            int issueMarkerIndex = headers.IndexOf("Issue Marker");
+            if (issueMarkerIndex != -1) headers.RemoveAt(issueMarkerIndex);
             
-            int belegNrIndex = _headers.IndexOf("Beleg-Nr.");
+            int belegNrIndex = headers.IndexOf("Beleg-Nr.");
             if (belegNrIndex != -1)
             {
-                foreach (var row in _rows)
+                foreach (var row in rows)
                 {
                     if (belegNrIndex < row.Count)
                         row.RemoveAt(belegNrIndex);
                 }
 
-                _headers.RemoveAt(belegNrIndex);
+                headers.RemoveAt(belegNrIndex);
             }
 
-            PdfPTable table = new PdfPTable(_headers.Count) { WidthPercentage = 100 };
+            PdfPTable table = new PdfPTable(headers.Count) { WidthPercentage = 100 };
 
-            float[] columnWidths = new float[_headers.Count];
-            for (int i = 0; i < _headers.Count; i++)
+            float[] columnWidths = new float[headers.Count];
+            for (int i = 0; i < headers.Count; i++)
                 columnWidths[i] = 1f;
 
-            SetColumnWidthIfPresent(_headers, columnWidths, "Gewicht", 0.65f);
-            SetColumnWidthIfPresent(_headers, columnWidths, "Rechnungsdatum", 1.1f);
-            SetColumnWidthIfPresent(_headers, columnWidths, "Nettobetrag", 0.8f);
-            SetColumnWidthIfPresent(_headers, columnWidths, "Land", 0.4f);
+            SetColumnWidthIfPresent(headers, columnWidths, "Gewicht", 0.65f);
+            SetColumnWidthIfPresent(headers, columnWidths, "Rechnungsdatum", 1.1f);
+            SetColumnWidthIfPresent(headers, columnWidths, "Nettobetrag", 0.8f);
+            SetColumnWidthIfPresent(headers, columnWidths, "Land", 0.4f);
 
             table.SetWidths(columnWidths);
 
-            foreach (var header in _headers)
+            foreach (var header in headers)
                 table.AddCell(new PdfPCell(new Phrase(header, headerFont)));
 
             writer.PageEvent = new CustomPageEventHelper(table, headerFont, columnWidths);
 
 
-            int nettobetragIndex = _headers.IndexOf("Nettobetrag");
-            int absenderGewichtIndex = _headers.IndexOf("Abr.- Gewicht kg");
-            foreach (var row in _rows)
+            int nettobetragIndex = headers.IndexOf("Nettobetrag");
+            int abrGewichtIndex = headers.IndexOf("Abr.- Gewicht kg");
+            foreach (var row in rows)
             {
-                for (int i = 0; i < row.Count && i < _headers.Count; i++)
+                for (int i = 0; i < row.Count && i < headers.Count; i++)
                 {
                     string cellContent = row[i];
                     if (i == nettobetragIndex)
@@ -222,10 +222,10 @@ namespace RechnungsManager_V2.Services
                         table.AddCell(nettoCell);
                     }
 
-                    else if (i == absenderGewichtIndex)
+                    else if (i == abrGewichtIndex)
                     {
-                        PdfPCell absendergewichtCell = new PdfPCell(new Phrase(cellContent, cellFont)) { HorizontalAlignment = Element.ALIGN_RIGHT };
-                        table.AddCell(absendergewichtCell);
+                        PdfPCell abrGewichtCell = new PdfPCell(new Phrase(cellContent, cellFont)) { HorizontalAlignment = Element.ALIGN_RIGHT };
+                        table.AddCell(abrGewichtCell);
                     }
                     else
                     {

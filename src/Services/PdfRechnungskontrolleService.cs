@@ -80,10 +80,10 @@ namespace RechnungsManager_V2.Services
 
             if (File.Exists(settings.RenveTraLogoPath))
             {
-                iTextSharp.text.Image ManagerUnten_Logo = iTextSharp.text.Image.GetInstance(settings.RenveTraLogoPath);
-                ManagerUnten_Logo.ScaleToFit(150, 150);
-                ManagerUnten_Logo.SetAbsolutePosition(doc.LeftMargin + 90, doc.Top - 30);
-                doc.Add(ManagerUnten_Logo);
+                iTextSharp.text.Image renvetraLogo = iTextSharp.text.Image.GetInstance(settings.RenveTraLogoPath);
+                renvetraLogo.ScaleToFit(150, 150);
+                renvetraLogo.SetAbsolutePosition(doc.LeftMargin + 90, doc.Top - 30);
+                doc.Add(renvetraLogo);
             }
 
             // Maximale Zeilenbreite ermitteln

@@ -29,7 +29,7 @@ namespace RechnungsManager_V2.Services
         public void createRechnungsKorrektur(List<RechnungsKorrektur> rechnungsKorrekturList, bool previewData = false, bool createPdf = false)
         {
             previewList.Clear();
-            this.rechnungsKorrekturList = rechnungsKorrekturList.Select(r => new RechnungsKorrektur { Ruecksendung = r.Ruecksendung, kommenstar = r.kommenstar, positions = r.positions.Select(p => p.Clone()).ToList() }).ToList();
+            this.rechnungsKorrekturList = rechnungsKorrekturList.Select(r => new RechnungsKorrektur { Ruecksendung = r.Ruecksendung, kommentar = r.kommentar, positions = r.positions.Select(p => p.Clone()).ToList() }).ToList();
             cleanRechnungskorrekturen();
             groupRechnungsKorrekturByBelegNummer();
 
@@ -117,10 +117,10 @@ namespace RechnungsManager_V2.Services
                 r.BelegDatum = r.positions[0].BelegDatum;
 
                 // Zeilenumbrüche als <BR> fuer PDF
-                r.kommenstar = r.kommenstar.Replace("\r\n", "<BR>").Replace("\n", "<BR>");
+                r.kommentar = r.kommentar.Replace("\r\n", "<BR>").Replace("\n", "<BR>");
 
                 // Anführungszeichen, damit der Kommentar eine Zelle bleibt
-                if (r.kommenstar.Contains("<BR>") || r.kommenstar.Contains(';')) r.kommenstar = "\"" + r.kommenstar + "\"";
+                if (r.kommentar.Contains("<BR>") || r.kommentar.Contains(';')) r.kommentar = "\"" + r.kommentar + "\"";
             }
         }
 
@@ -170,7 +170,7 @@ namespace RechnungsManager_V2.Services
                     sb.AppendLine($"Belastungsanzeige;;;;;;;");
                 }
 
-                sb.AppendLine($"{rechnungsKorrektur.kommenstar};;;;;;;");
+                sb.AppendLine($"{rechnungsKorrektur.kommentar};;;;;;;");
 
                 sb.AppendLine($";;;;;;;");
                 sb.AppendLine($";;;;;;;");
@@ -253,12 +253,12 @@ namespace RechnungsManager_V2.Services
         {
             FileInfo fileInfo = new FileInfo(Path.Combine(outputPath, $"BA16_{rechnungsnummer}_Rechnungskontrolle_{rechnungMonth}_{kundennummer}.csv"));
 
-            int resolve = 1;
+            int suffix = 1;
 
             while (fileInfo.Exists == true)
             {
-                fileInfo = new FileInfo(Path.Combine(outputPath, $"BA16_{rechnungsnummer}_{resolve}_Rechnungskontrolle_{rechnungMonth}_{kundennummer}.csv"));
-                resolve++;
+                fileInfo = new FileInfo(Path.Combine(outputPath, $"BA16_{rechnungsnummer}_{suffix}_Rechnungskontrolle_{rechnungMonth}_{kundennummer}.csv"));
+                suffix++;
             }
 
             return fileInfo;

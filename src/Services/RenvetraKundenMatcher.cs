@@ -99,8 +99,8 @@ public static class RenvetraKundenMatcher
     {
         var score = 0;
 
-        var plzB = Digits(zip);
-        if (plzB.Length > 0 && plzB == Digits(plz)) score += 30;
+        var plzA = Digits(zip);
+        if (plzA.Length > 0 && plzA == Digits(plz)) score += 30;
 
         var cityA = CityKey(city);
         if (cityA.Length > 0 && cityA == CityKey(ort)) score += 20;

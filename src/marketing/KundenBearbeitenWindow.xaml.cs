@@ -84,9 +84,9 @@ public partial class KundenBearbeitenWindow : Window
 
     private void Save_Click(object sender, RoutedEventArgs e)
     {
-        int.TryParse(KundennummerInput.Text, out var id);
+        int.TryParse(KundennummerInput.Text, out var kundennummer);
 
-        _kunde.Kundennummer = id;
+        _kunde.Kundennummer = kundennummer;
         _kunde.Firmenname = FirmennameInput.Text;
         _kunde.Anrede = AnredeInput.Text;
         _kunde.Titel = TitelInput.Text;

@@ -36,11 +36,11 @@ namespace RechnungsManager_V2.Marketing
 
         private Kunde GetKundeFromForm()
         {
-            int.TryParse(KundennummerInput.Text, out var id);
+            int.TryParse(KundennummerInput.Text, out var kundennummer);
 
             return new Kunde
             {
-                Kundennummer = id,
+                Kundennummer = kundennummer,
                 Firmenname = FirmennameInput.Text,
                 Anrede = AnredeInput.Text,
                 Titel = TitelInput.Text,
@@ -64,9 +64,9 @@ namespace RechnungsManager_V2.Marketing
             if(!_initialized)
                 return;
 
-            var kunden = GetKundeFromForm();
+            var enteredKunde = GetKundeFromForm();
             
-            _kunden = DatabaseService.Instance.FindKunde(kunden);
+            _kunden = DatabaseService.Instance.FindKunde(enteredKunde);
             KundenGrid.ItemsSource = _kunden;
         }
 

@@ -39,7 +39,7 @@ public class RechnungskorrekturTests
 
         var gls = Positionen(0, "RK6GLS0001", 9106001, "15.03.2091", 10.5, 3.2);
         gls[0].BetragAenderung = 4; // Soll: belastet wird 10,50 - 4,00
-        var preview = Assert.Single(Vorschau(0, [new RechnungsKorrektur(), new RechnungsKorrektur { kommenstar = "Falsches Gewicht", positions = gls }]));
+        var preview = Assert.Single(Vorschau(0, [new RechnungsKorrektur(), new RechnungsKorrektur { kommentar = "Falsches Gewicht", positions = gls }]));
 
         Assert.Equal(new[]
         {
@@ -51,7 +51,7 @@ public class RechnungskorrekturTests
         }, Zeilen(preview));
         Assert.Equal((nummer + 1, "02", "6660001", 9106001L, -9.7), (preview.Rechnungsnummer, preview.RechnungsMonth, preview.Kundennummer, preview.BelegNr, Math.Round(preview.Gesamtsumme, 2)));
 
-        var dpd = Vorschau(1, [new RechnungsKorrektur { kommenstar = "Doppelt berechnet", positions = Positionen(1, "RK6DPD0001", 9106002, "15.03.2091", 10) }]);
+        var dpd = Vorschau(1, [new RechnungsKorrektur { kommentar = "Doppelt berechnet", positions = Positionen(1, "RK6DPD0001", 9106002, "15.03.2091", 10) }]);
         var zeilen = Zeilen(Assert.Single(dpd));
         Assert.DoesNotContain(zeilen, z => z.Contains("Versandstelle"));
         Assert.Contains("Paket;RK6DPD0001;31100;;-10,00;19%;;-11,90", zeilen);
@@ -64,7 +64,7 @@ public class RechnungskorrekturTests
         var positionen = Positionen(0, "RK6KOM0001", 9106003, "10.01.2091", 7.25);
         var batches = new List<RechnungsKorrektur>
         {
-            new() { kommenstar = "Zustellung verspaetet;\r\nPaket beschaedigt", positions = positionen },
+            new() { kommentar = "Zustellung verspaetet;\r\nPaket beschaedigt", positions = positionen },
             new(),
         };
 
@@ -79,7 +79,7 @@ public class RechnungskorrekturTests
         Assert.Contains("\n\"Zustellung verspaetet;<BR>Paket beschaedigt\";;;;;;;\n", zweite);
         // Die Batches des Fensters bleiben, wie sie waren.
         Assert.Equal(2, batches.Count);
-        Assert.Equal("Zustellung verspaetet;\r\nPaket beschaedigt", batches[0].kommenstar);
+        Assert.Equal("Zustellung verspaetet;\r\nPaket beschaedigt", batches[0].kommentar);
         Assert.Equal("10.01.2091", positionen[0].BelegDatum);
     }
 
@@ -89,9 +89,9 @@ public class RechnungskorrekturTests
         var nummer = DatabaseService.Instance.GetNumberBelastungsanzeige();
         var batches = new List<RechnungsKorrektur>
         {
-            new() { kommenstar = "Erste", positions = Positionen(0, "RK6BEL0001", 9106004, "15.03.2091", 5.1) },
-            new() { kommenstar = "Zweite", positions = Positionen(0, "RK6BEL0002", 9106005, "15.04.2091", 6.2) },
-            new() { kommenstar = "Dritte", positions = Positionen(0, "RK6BEL0003", 9106004, "15.03.2091", 7.3) },
+            new() { kommentar = "Erste", positions = Positionen(0, "RK6BEL0001", 9106004, "15.03.2091", 5.1) },
+            new() { kommentar = "Zweite", positions = Positionen(0, "RK6BEL0002", 9106005, "15.04.2091", 6.2) },
+            new() { kommentar = "Dritte", positions = Positionen(0, "RK6BEL0003", 9106004, "15.03.2091", 7.3) },
         };
 
         var previews = Vorschau(0, batches);

@@ -115,7 +115,7 @@ namespace RechnungsManager_V2.Rechnungen.RechnungsEditor
             EnergiezuschlagCheckBox.IsChecked = batch.Any(r => r.ArtikelNr == ArtikelNrEnergiezuschlag);
             EmergencyFuelCheckBox.IsChecked = batch.Any(r => r.ArtikelNr == ArtikelNrEmergencyFuel);
             RuecksendungCheckBox.IsChecked = currentRechnungsKorrektur.Ruecksendung;
-            GrundInput.Text = currentRechnungsKorrektur.kommenstar ?? "";
+            GrundInput.Text = currentRechnungsKorrektur.kommentar ?? "";
             _suppressCheckboxEvents = false;
         }
 
@@ -308,7 +308,7 @@ namespace RechnungsManager_V2.Rechnungen.RechnungsEditor
         private void GrundInput_TextChanged(object sender, TextChangedEventArgs e)
         {
             if (_suppressCheckboxEvents) return;
-            currentRechnungsKorrektur.kommenstar = GrundInput.Text;
+            currentRechnungsKorrektur.kommentar = GrundInput.Text;
         }
 
         private void RuecksendungCheckBox_Checked(object sender, RoutedEventArgs e)

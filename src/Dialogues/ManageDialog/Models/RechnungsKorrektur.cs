@@ -70,7 +70,7 @@ namespace RechnungsManager_V2.Models
         public bool Ruecksendung = false;
         public long BelegNr = 0;
         public List<RechnungKorrekturPosition> positions = new List<RechnungKorrekturPosition>();
-        public string kommenstar = "";
+        public string kommentar = "";
         public string GepardKundennummer = "";
         public string ContactId = "";
         public string BelegDatum = "";

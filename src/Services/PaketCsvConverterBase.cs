@@ -22,7 +22,7 @@ namespace RechnungsManager_V2.Services
     // dienstleistungsspezifischen Spalten und Berechnungen liefern die Unterklassen.
     public abstract class PaketCsvConverterBase
     {
-        private readonly Action<int>? ch;
+        private readonly Action<int>? progressCallback;
         protected readonly string year;
         protected readonly ObservableCollection<CSVFile> files;
         protected readonly string outputPath;
@@ -49,7 +49,7 @@ namespace RechnungsManager_V2.Services
 
         protected PaketCsvConverterBase(string year, ObservableCollection<CSVFile> files, string outputPath, bool insertDatabase, bool editPriceManually, Action<int>? progressCallback, bool editData)
         {
-            ch = progressCallback;
+            this.progressCallback = progressCallback;
             this.year = year;
             this.files = files;
             this.outputPath = outputPath;
@@ -98,7 +98,7 @@ namespace RechnungsManager_V2.Services
                     short progress = System.Convert.ToInt16((100 / (double)files.Count()) * _fileCounter);
 
                     // Fortschritt im Hauptformular anzeigen.
-                    ch?.Invoke(progress);
+                    progressCallback?.Invoke(progress);
 
                 }
                 catch
@@ -418,11 +418,11 @@ namespace RechnungsManager_V2.Services
 
                 string month = GetMonth(rechnungen[0].BelegDatum);
                 string csvDatei = Path.Combine(outputPath, $"{_fileCounter}_{month}_{kundennummer}.csv");
-                int random = 1;
+                int suffix = 1;
                 while (File.Exists(csvDatei))
                 {
-                    csvDatei = Path.Combine(outputPath, $"{random}_{_fileCounter}_{month}_{kundennummer}.csv");
-                    random++;
+                    csvDatei = Path.Combine(outputPath, $"{suffix}_{_fileCounter}_{month}_{kundennummer}.csv");
+                    suffix++;
                 }
 
                 using (StreamWriter writer = new StreamWriter(csvDatei, false, new UTF8Encoding(true)))
@@ -660,7 +660,7 @@ namespace RechnungsManager_V2.Services
             // Das Auswahlfenster wird auf dem UI-Thread modal geoeffnet.
             Cursor? previousCursor = Mouse.OverrideCursor;
             Mouse.OverrideCursor = null;
-            RenvetraAccount? geaelter = null;
+            RenvetraAccount? gewaehlt = null;
 
             Application.Current.Dispatcher.Invoke(() =>
             {
@@ -670,11 +670,11 @@ namespace RechnungsManager_V2.Services
                     fenster.Owner = OwnerWindow;
 
                 if (fenster.ShowDialog() == true)
-                    geaelter = fenster.SelectedAccount;
+                    gewaehlt = fenster.SelectedAccount;
             });
 
             Mouse.OverrideCursor = previousCursor;
-            return geaelter;
+            return gewaehlt;
         }
 
         // Hilfsfunktion, um die RenvetraKunde für eine gegebene Account ID zu bekommen.
