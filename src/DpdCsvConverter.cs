@@ -78,7 +78,7 @@ public class DpdCsvConverter(
         return artikelnummer < 2100000100 ||
                artikelnummer < 2100000400 && artikelnummer > 2100000380 ||
                artikelnummer < 2100007020 && artikelnummer > 2100007000 ||
-               artikelnummer <= 2100000823 && artikelnummer >= 2100000823;
+               artikelnummer == 2100000823;
     }
 
     protected override Rechnung? CreateRechnungFromRow(int index)

@@ -69,8 +69,6 @@ public class GlsCsvConverter(
         _dieselfloaterBetrag = GetSumme() * _dieselFloater;
     }
 
-    // ==================== Template method override ====================
-
     protected override bool IsPaket(int artikelnummer, string paketnummer)
     {
         if (paketnummer.Count() <= 2) return false;
@@ -131,8 +129,6 @@ public class GlsCsvConverter(
         return true;
     }
 
-    // ==================== GLS-specific methods ====================
-
     private void RemoveEmptyRows()
     {
         var paketnummerIndex = _columnNames.IndexOf("Paketnummer");
@@ -161,8 +157,6 @@ public class GlsCsvConverter(
                 if (z.VisibleOnCustomerInvoice) rechnung.manualChangeNecessary = true;
         }
     }
-
-    // ==================== Template method overrides ====================
 
     protected override string[] OutputColumnNames =>
         ["Gepard Kundennr.", "Beleg-Datum", "Paketnummer", "Datum", "Gewicht", "Nettobetrag", "Steuer", "Bezeichnung", "Land", "PLZ", "Ort", "Strasse", "Empfängername"];

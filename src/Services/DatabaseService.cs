@@ -1364,8 +1364,7 @@ VALUES
         werbeaktionen ??= [];
         kundenTypes = kundenTypes == null || kundenTypes.Count == 0 ? ["Alle"] : kundenTypes;
 
-        const string subQuery = @"SELECT * FROM (";
-        var sb = new StringBuilder(subQuery);
+        var sb = new StringBuilder("SELECT * FROM (");
         sb.Append("SELECT k.*, w.*, kw.*, ");
         sb.Append("ROW_NUMBER() OVER (PARTITION BY k.kundenID, w.werbeaktionenID ORDER BY kw.datum DESC) AS rn ");
         sb.Append("FROM kunden k ");

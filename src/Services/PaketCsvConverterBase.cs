@@ -299,7 +299,7 @@ namespace RechnungsManager_V2.Services
             for (int i = 0; i < _editedData.Count; i++)
             {
                 int artikelnummer = System.Convert.ToInt32(_editedData[i][productNrIndex]);
-                string paketnummer = _editedData[i][parcelIndex].ToString();
+                string paketnummer = _editedData[i][parcelIndex];
                 if (paketnummer.Count() > 2 && IsPaket(artikelnummer, paketnummer))
                 {
                     Rechnung? rechnung = CreateRechnungFromRow(i);
@@ -314,8 +314,7 @@ namespace RechnungsManager_V2.Services
             {
                 string parcelNumber = _editedData[i][parcelIndex];
                 int artikelnummer = System.Convert.ToInt32(_editedData[i][productNrIndex]);
-                string paketnummer = _editedData[i][parcelIndex].ToString();
-                if (paketnummer.Count() > 2 && !IsPaket(artikelnummer, paketnummer))
+                if (parcelNumber.Count() > 2 && !IsPaket(artikelnummer, parcelNumber))
                 {
                     Zusatzleistung zusatzleistung = CreateZusatzleistungFromRow(i);
                     zusatzleistung.VisibleOnCustomerInvoice = PositionIsVisible(artikelnummer);

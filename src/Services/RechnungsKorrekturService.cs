@@ -44,12 +44,9 @@ namespace RechnungsManager_V2.Services
             int rechnungsNummer = DatabaseService.Instance.GetNumberBelastungsanzeige();
             foreach (KeyValuePair<long, List<RechnungsKorrektur>> entry in rechnungsKorrekturBelegNummerList)
             {
-                var key = entry.Key;
-                var value = entry.Value;
-
                 rechnungsNummer++;
 
-                previewList.Add(createRechnungsKorrekturCSV(value, rechnungsNummer));
+                previewList.Add(createRechnungsKorrekturCSV(entry.Value, rechnungsNummer));
             }
 
             if (previewData == false)
@@ -255,7 +252,7 @@ namespace RechnungsManager_V2.Services
 
             int suffix = 1;
 
-            while (fileInfo.Exists == true)
+            while (fileInfo.Exists)
             {
                 fileInfo = new FileInfo(Path.Combine(outputPath, $"BA16_{rechnungsnummer}_{suffix}_Rechnungskontrolle_{rechnungMonth}_{kundennummer}.csv"));
                 suffix++;

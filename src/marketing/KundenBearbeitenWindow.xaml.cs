@@ -106,9 +106,7 @@ public partial class KundenBearbeitenWindow : Window
         _kunde.Werbeaktionen.AddRange(_deletetWerbeaktionen);
         _kunde.Werbeaktionen.RemoveAll(w => string.IsNullOrEmpty(w.Name) || string.IsNullOrEmpty(w.Datum));
 
-        var list = new List<Kunde> {_kunde};
-        
-        var fehler = DatabaseService.Instance.SaveKunden(list);
+        var fehler = DatabaseService.Instance.SaveKunden([_kunde]);
         if (fehler != null)
         {
             _kunde.Werbeaktionen.RemoveAll(w => w.Deletet);

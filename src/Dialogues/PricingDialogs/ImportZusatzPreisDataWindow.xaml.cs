@@ -34,10 +34,6 @@ namespace RechnungsManager_V2.PricingDialogs
                 return;
             }
 
-            // =====================================================
-            // ZUSATZLEISTUNGEN
-            // =====================================================
-
             var extras =
                 DatabaseService.Instance
                     .GetAllZusatzleistungen(_paketServiceId, sourceYear);

@@ -314,7 +314,7 @@ namespace RechnungsManager_V2.Rechnungen.RechnungsEditor
         private void RuecksendungCheckBox_Checked(object sender, RoutedEventArgs e)
         {
             if (_suppressCheckboxEvents) return;
-            currentRechnungsKorrektur.Ruecksendung = RuecksendungCheckBox.IsChecked == true ? true : false;
+            currentRechnungsKorrektur.Ruecksendung = RuecksendungCheckBox.IsChecked == true;
 
             if (currentRechnungsKorrektur.Ruecksendung)
             {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using static System.Net.Mime.MediaTypeNames;
 
 namespace RechnungsManager_V2.Models
 {

@@ -1,5 +1,3 @@
-using MySql.Data.MySqlClient;
-
 namespace RechnungsManager_V2.Models
 {
     public class Kundennummer
