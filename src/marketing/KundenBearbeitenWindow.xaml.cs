@@ -107,9 +107,9 @@ public partial class KundenBearbeitenWindow : Window
         _kunde.Werbeaktionen.RemoveAll(w => string.IsNullOrEmpty(w.Name) || string.IsNullOrEmpty(w.Datum));
 
         var fehler = DatabaseService.Instance.SaveKunden([_kunde]);
+        _kunde.Werbeaktionen.RemoveAll(w => w.Deletet);
         if (fehler != null)
         {
-            _kunde.Werbeaktionen.RemoveAll(w => w.Deletet);
             MessageBox.Show(fehler);
             return;
         }
@@ -117,8 +117,6 @@ public partial class KundenBearbeitenWindow : Window
         KundeGeaendert = true;
         
         _deletetWerbeaktionen.Clear();
-        
-        _kunde.Werbeaktionen.RemoveAll(w => w.Deletet);
         
         MessageBox.Show("Gespeichert");
     }
