@@ -25,6 +25,8 @@ public class DpdCsvConverter(
 
     public static readonly long[] EmergencyFuelSurchargeProductNos = [2100000846];
 
+    private static readonly long[] EnergieZuschlagProductNos = [2100000379];
+
     protected override int PaketServiceId => 1;
 
     protected override string ProductNoColumn => "PRODUCTNO";
@@ -169,7 +171,7 @@ public class DpdCsvConverter(
         foreach (var rechnung in _rechnungen)
         {
             var vorhandenerEnergiezuschlag =
-                rechnung.ZusatzLeistungen.Find(z => EmergencyFuelSurchargeProductNos.Contains(z.ProductNo))
+                rechnung.ZusatzLeistungen.Find(z => EnergieZuschlagProductNos.Contains(z.ProductNo))
                     ?.Preis ?? 0;
 
             var neuerEnergiezuschlag = CalculateEnergiezuschlag(rechnung);
@@ -178,7 +180,7 @@ public class DpdCsvConverter(
             {
                 Console.WriteLine("Energiezuschlag stimmt nicht ueberein: " + rechnung.Paketnummer);
                 var energiezuschlag =
-                    rechnung.ZusatzLeistungen.Find(z => EmergencyFuelSurchargeProductNos.Contains(z.ProductNo));
+                    rechnung.ZusatzLeistungen.Find(z => EnergieZuschlagProductNos.Contains(z.ProductNo));
                 if (energiezuschlag != null)
                     energiezuschlag.Preis = neuerEnergiezuschlag;
             }

@@ -176,7 +176,8 @@ public class GlsCsvConverter(
     protected override string BuildZuschlagFooterLine()
     {
         var percent = (_dieselFloater * 100).ToString("F2");
-        return $";;;;Dieselfloater {percent}%;{_dieselfloaterBetrag}";
+        var betrag = Math.Round(_dieselfloaterBetrag, 2, MidpointRounding.AwayFromZero).ToString("F2", new System.Globalization.CultureInfo("de-DE"));
+        return $";;;;Dieselfloater {percent}%;{betrag}";
     }
 
     private double GetSumme()

@@ -25,7 +25,8 @@ namespace RechnungsManager_V2.Services
             var filePath = Path.Combine(dataPath, "Kundenliste.pdf");
 
             var document = new Document(PageSize.A4, 71.5f, 71.5f, 180.5f, 42.5f);
-            var writer = PdfWriter.GetInstance(document, new FileStream(filePath, FileMode.Create));
+            using var stream = new FileStream(filePath, FileMode.Create);
+            var writer = PdfWriter.GetInstance(document, stream);
             var font = new iTextSharp.text.Font(BaseFont.CreateFont(@"c:\windows\fonts\arial.ttf", BaseFont.IDENTITY_H, true), 10);
 
             document.Open();

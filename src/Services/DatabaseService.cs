@@ -419,7 +419,7 @@ WHERE TABLE_NAME = @tableName AND COLUMN_NAME = 'Jahr'";
 
     public static string ConvertDate(string inputDate)
     {
-        const string format = "dd.MM.yyyy ss:mm:HH";
+        const string format = "dd.MM.yyyy HH:mm:ss";
         const string format2 = "dd.MM.yyyy";
 
         if (DateTime.TryParseExact(inputDate, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed))
@@ -725,9 +725,10 @@ VALUES (@year, @zone, @gewicht, @originalPrice, @price, @paketServiceId, @usingW
             using var reader = cmd.ExecuteReader();
             return reader.Read() ? Convert.ToDouble(reader["Price"]) : originalPrice;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            return originalPrice;
+            Console.WriteLine("Fehler beim Lesen des Zonenpreises: " + ex.Message);
+            throw;
         }
     }
 
@@ -994,7 +995,7 @@ VALUES
 
     private static object ToDecimalOrNull(object value)
     {
-        var trimmed = value?.ToString()?.Trim();
+        var trimmed = Convert.ToString(value, new CultureInfo("de-DE"))?.Trim();
         if (string.IsNullOrEmpty(trimmed)) return DBNull.Value;
         if (decimal.TryParse(trimmed, NumberStyles.Number, new CultureInfo("de-DE"), out var dDe)) return dDe;
         if (decimal.TryParse(trimmed, NumberStyles.Number, CultureInfo.InvariantCulture, out var dInv)) return dInv;

@@ -445,7 +445,7 @@ namespace RechnungsManager_V2.Services
                         writer.WriteLine(zuschlagLine);
 
                     writer.WriteLine();
-                    writer.WriteLine($";;;;;{gesamtbetrag + GetGesamtBetragZuschlag()}");
+                    writer.WriteLine($";;;;;{Math.Round(gesamtbetrag + GetGesamtBetragZuschlag(), 2, MidpointRounding.AwayFromZero).ToString("F2", new CultureInfo("de-DE"))}");
                 }
 
                 PdfConverter pdfCsv = new(csvDatei, outputPath, null);

@@ -155,7 +155,8 @@ namespace RechnungsManager_V2.Services
 
             Document doc = new Document(PageSize.A4.Rotate());
 
-            PdfWriter writer = PdfWriter.GetInstance(doc, new FileStream(path, FileMode.Create));
+            using FileStream stream = new FileStream(path, FileMode.Create);
+            PdfWriter writer = PdfWriter.GetInstance(doc, stream);
             doc.Open();
 
             string logoPath = RechnungsManager_V2.Configuration.AppSettings.Instance.LogoPath;

@@ -65,7 +65,8 @@ namespace RechnungsManager_V2.Services
         {
             // Dokument und PDF-Writer erstellen
             Document doc = new Document(PageSize.A4);
-            PdfWriter.GetInstance(doc, new FileStream(filePath, FileMode.Create));
+            using FileStream stream = new FileStream(filePath, FileMode.Create);
+            PdfWriter.GetInstance(doc, stream);
             doc.Open();
 
             var settings = AppSettings.Instance;

@@ -188,6 +188,7 @@ public class ServerDatabaseService
         catch (MySqlException ex)
         {
             Console.WriteLine($"SQL-Fehler {ex.Number}: {ex.Message}");
+            throw;
         }
 
         return result;

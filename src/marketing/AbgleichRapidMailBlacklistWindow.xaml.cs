@@ -66,7 +66,7 @@ namespace RechnungsManager_V2.Marketing
                     };
 
                     var results = DatabaseService.Instance.FindKunde(search);
-                    kunden.AddRange(results);
+                    kunden.AddRange(results.Where(r => !kunden.Any(k => k.Id == r.Id)));
                 }
 
                 var ids = kunden.Select(k => k.Id).ToList();

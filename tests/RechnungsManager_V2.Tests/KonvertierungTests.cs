@@ -63,9 +63,9 @@ public class KonvertierungTests
             "8123;15.03.2081;81000000001;02.03.2081;2,5;2,00;J;Inselzuschlag;DE;10115;Berlin;Hauptstraße;Jörg Müller",
             "8123;15.03.2081;81000000002;02.03.2081;2,5;5,25;J;Paket;AT;1010;Wien;Hauptstraße;Anna",
             "8123;15.03.2081;81000000003;02.03.2081;2,5;3,00;J;Paket;CH;8000;Zürich;Hauptstraße;Heidi",
-            ";;;;Dieselfloater 25,00%;4,1875",
+            ";;;;Dieselfloater 25,00%;4,19",
             "",
-            ";;;;;20,9375"
+            ";;;;;20,94"
         }, File.ReadAllLines(Path.Combine(aus, "1_03_8123.csv")));
         Assert.True(new FileInfo(Path.Combine(aus, "1_03_8123.pdf")).Length > 0);
 
@@ -96,6 +96,13 @@ public class KonvertierungTests
             new GlsCsvConverter("2081", nochmal, aus2, insertDatabase: false, editPriceManually: false, null, editData: true).Convert();
         Assert.False(nochmal[0].Status);
         Assert.True(nochmal[0].HasError);
+
+        // Ein Datenbankfehler beim Zonenpreis macht die Datei fehlerhaft, statt zum Originalpreis abzurechnen.
+        ObservableCollection<CSVFile> ohnePreise = [new CSVFile("original.csv", files[0].Path, 0)];
+        TestDatabase.Scalar("RENAME TABLE zoneprice TO zoneprice_weg");
+        try { new GlsCsvConverter("2081", ohnePreise, NeuerOrdner(), insertDatabase: false, editPriceManually: false, null, editData: true).Convert(); }
+        finally { TestDatabase.Scalar("RENAME TABLE zoneprice_weg TO zoneprice"); }
+        Assert.True(ohnePreise[0].HasError);
     }
 
     [Fact]
@@ -112,13 +119,14 @@ public class KonvertierungTests
             Dpd("82000000000001", "2100000846", "1,50", "Emergency Fuel Surcharge", "Anna A"),
             Dpd("82000000000001", "2100000500", "2,50", "Inselzuschlag", "Anna A"),
             Dpd("82000000000002", "2100000010", "5,00", "DPD Classic", "Bert B", "#privat"),
-            Dpd("82000000000003", "2100000010", "7,00", "DPD Classic", "Carl C", "820002"));
+            Dpd("82000000000003", "2100000010", "7,00", "DPD Classic", "Carl C", "820002"),
+            Dpd("82000000000003", "2100000379", "2,00", "Energiezuschlag", "Carl C", "820002"));
 
         new DpdCsvConverter("2082", files, aus, 0.2, 0.04, insertDatabase: false, editPriceManually: false, null, editData: true).Convert();
 
         // Paket 1 ueber shipping, Paket 3 ueber CUSTREF2 = renvetraID, Paket 2 ('#') zum Standardkunden
         // (Kundennummer-Merk des Vertrags). Belegdatum: letzter Tag des Vormonats.
-        // Emergency Fuel = (8,00 + 2,50) * 4 % statt des Energiezuschlags oder des Originals.
+        // Emergency Fuel = (8,00 + 2,50) * 4 % statt des Originals.
         string Zeile(long kunde, string paket, string betrag, string text, string name)
             => $"{kunde};28.02.2082;{paket};01.03.2082;2,5;{betrag};{text};DE;10115;Berlin;Hauptstr. 1;{name}";
         Assert.Equal(new[]
@@ -132,13 +140,22 @@ public class KonvertierungTests
         Assert.Equal(Zeile(820002, "82000000000003", "7,00", "DPD Classic", "Carl C"), File.ReadAllLines(Path.Combine(aus, "1_02_820002.csv"))[1]);
         Assert.Equal(3, Directory.GetFiles(aus, "*.csv").Length);
 
-        // Rechnungskontrolle: Endbetrag aller Zeilen, Korrektur der Emergency-Fuel-Position um 1,08 + 19 %.
+        // Rechnungskontrolle: Endbetrag aller Zeilen, Korrektur der Emergency-Fuel-Position um 1,08 + 19 %
+        // und des Energiezuschlags (2,00 statt 7,00 * 20 %) um 0,60 + 19 %.
         string[] kontrolle = File.ReadAllLines(Path.Combine(aus, "Rechnungskontrolle", "Rechnungskontrolle_1_02_8282.csv"));
         Assert.Contains(";;;;;;Belegdatum;28.02.2082", kontrolle);
-        Assert.Contains("Endbetrag;;;;21;19%;3,99;24,99", kontrolle);
+        Assert.Contains("Endbetrag;;;;23;19%;4,37;27,37", kontrolle);
         Assert.Contains("Emergency Fuel Surcharge;82000000000001;2100000846;;1,08;19%;0,21;-1,29", kontrolle);
-        Assert.Contains("Zahlbetrag;;;;;;;23,7", kontrolle);
+        Assert.Contains("Energiezuschlag;;2100000379;;0,6;19%;0,11;-0,71", kontrolle);
+        Assert.Contains("Zahlbetrag;;;;;;;25,37", kontrolle);
         Assert.True(files[0].Status);
+
+        // Sind die Pickup-Adressen nicht lesbar, wird nicht mit unvollstaendigen Konten zugeordnet: Standardkunde.
+        string aus2 = NeuerOrdner();
+        TestDatabase.Scalar("RENAME TABLE pickupAddress TO pickupAddress_weg", TestDatabase.RenvetraName);
+        try { new DpdCsvConverter("2082", Datei(NeuerOrdner(), DpdKopf, Dpd("82000000000003", "2100000010", "7,00", "DPD Classic", "Carl C", "820002")), aus2, 0.2, 0.04, insertDatabase: false, editPriceManually: false, null, editData: true).Convert(); }
+        finally { TestDatabase.Scalar("RENAME TABLE pickupAddress_weg TO pickupAddress", TestDatabase.RenvetraName); }
+        Assert.Equal(Zeile(8282, "82000000000003", "7,00", "DPD Classic", "Carl C"), File.ReadAllLines(Path.Combine(aus2, "1_02_8282.csv"))[1]);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using RechnungsManager_V2.Models;
 using RechnungsManager_V2.Services;
 using Xunit;
@@ -11,13 +12,20 @@ public class RechnungBearbeitenTests
     public void UpdateRechnung_SpeichertBetragUndBelegDatum()
     {
         const string paketnummer = "206399000001";
-        DatabaseService.Instance.ImportOriginalRechnung([new OriginalRechnung
+        // Datum mit Uhrzeit (Sekunden ab 24) und Gewicht 3,5 auch unter einer Kultur mit Dezimalpunkt.
+        var kultur = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("en-US");
+        try
         {
-            ContactId = "8063009", GepardKundennummer = "5550639", BelegNr = 6399001, BelegDatum = "15.03.2063",
-            Paketnummer = paketnummer, Datum = "14.03.2063", Gewicht = 3.5, Nettobetrag = 4.1, Steuer = "J",
-            ArtikelNr = "31100", Bezeichnung = "Paket", Land = "DE", Plz = "55639", Ort = "Mainz",
-            Strasse = "Hauptstr.", Hausnummer = "9", Empfaengername = "Bearbeiten Test",
-        }], 0);
+            DatabaseService.Instance.ImportOriginalRechnung([new OriginalRechnung
+            {
+                ContactId = "8063009", GepardKundennummer = "5550639", BelegNr = 6399001, BelegDatum = "15.03.2063",
+                Paketnummer = paketnummer, Datum = "14.03.2063 10:15:30", Gewicht = 3.5, Nettobetrag = 4.1, Steuer = "J",
+                ArtikelNr = "31100", Bezeichnung = "Paket", Land = "DE", Plz = "55639", Ort = "Mainz",
+                Strasse = "Hauptstr.", Hausnummer = "9", Empfaengername = "Bearbeiten Test",
+            }], 0);
+        }
+        finally { CultureInfo.CurrentCulture = kultur; }
         var id = DatabaseService.Instance.SearchRechnungen(paketnummer, 0, paketnummerBox: true).Single().Id;
 
         var rechnung = DatabaseService.Instance.GetRechnungById(id);

@@ -123,7 +123,13 @@ namespace RechnungsManager_V2.Rechnungen.RechnungsEditor
         {
             if (sender is CheckBox cb && cb.DataContext is SelectableRechnung row)
             {
-                var batch = currentRechnungsKorrektur?.positions ?? (new RechnungsKorrektur()).positions;
+                if (currentRechnungsKorrektur == null)
+                {
+                    MessageBox.Show("Bitte zuerst eine Rechnung auswaehlen.");
+                    ShowSearchGrid();
+                    return;
+                }
+                var batch = currentRechnungsKorrektur.positions;
                 if (row.IsSelected)
                 {
                     if (!batch.Any(b => b.Paketnummer == row.Rechnung.Paketnummer && b.ArtikelNr == row.Rechnung.ArtikelNr))
@@ -133,6 +139,7 @@ namespace RechnungsManager_V2.Rechnungen.RechnungsEditor
                 {
                     batch.RemoveAll(b => b.Paketnummer == row.Rechnung.Paketnummer && b.ArtikelNr == row.Rechnung.ArtikelNr);
                 }
+                ShowBatchSummary(_batches.IndexOf(currentRechnungsKorrektur));
             }
             ShowKorrekturGrid();
         }
@@ -307,13 +314,13 @@ namespace RechnungsManager_V2.Rechnungen.RechnungsEditor
 
         private void GrundInput_TextChanged(object sender, TextChangedEventArgs e)
         {
-            if (_suppressCheckboxEvents) return;
+            if (_suppressCheckboxEvents || currentRechnungsKorrektur == null) return;
             currentRechnungsKorrektur.kommentar = GrundInput.Text;
         }
 
         private void RuecksendungCheckBox_Checked(object sender, RoutedEventArgs e)
         {
-            if (_suppressCheckboxEvents) return;
+            if (_suppressCheckboxEvents || currentRechnungsKorrektur == null) return;
             currentRechnungsKorrektur.Ruecksendung = RuecksendungCheckBox.IsChecked == true;
 
             if (currentRechnungsKorrektur.Ruecksendung)

@@ -59,6 +59,7 @@ namespace RechnungsManager_V2.Models
                 Hausnummer = this.Hausnummer,
                 Empfaengername = this.Empfaengername,
                 Dateiname = this.Dateiname,
+                Status = this.Status,
                 BetragAenderung = this.BetragAenderung,
                 isRuecksendung = this.isRuecksendung
             };
