@@ -259,8 +259,7 @@ public class DpdCsvConverter(
 
     protected override string FormatOutputLine(long kundennummer, Rechnung rechnung, string bezeichnung, double preis)
     {
-        var rounded = Math.Round(preis, 2, MidpointRounding.AwayFromZero);
-        string nettopreis = rounded.ToString("F2", new System.Globalization.CultureInfo("de-DE"));
+        string nettopreis = FormatBetrag(preis);
         return $"{kundennummer};{rechnung.BelegDatum};{rechnung.Paketnummer};{rechnung.Datum};{rechnung.Gewicht};{nettopreis};{bezeichnung};{rechnung.Land};{rechnung.Plz};{rechnung.Ort};{rechnung.Strasse};{rechnung.Empfaengername}";
     }
     

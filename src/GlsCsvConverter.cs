@@ -163,8 +163,7 @@ public class GlsCsvConverter(
 
     protected override string FormatOutputLine(long kundennummer, Rechnung rechnung, string bezeichnung, double preis)
     {
-        var rounded = Math.Round(preis, 2, MidpointRounding.AwayFromZero);
-        string nettopreis = rounded.ToString("F2", new System.Globalization.CultureInfo("de-DE"));
+        string nettopreis = FormatBetrag(preis);
         return $"{kundennummer};{rechnung.BelegDatum};{rechnung.Paketnummer};{rechnung.Datum};{rechnung.Gewicht};{nettopreis};{rechnung.Steuer};{bezeichnung};{rechnung.Land};{rechnung.Plz};{rechnung.Ort};{rechnung.Strasse};{rechnung.Empfaengername}";
     }
 
@@ -176,8 +175,7 @@ public class GlsCsvConverter(
     protected override string BuildZuschlagFooterLine()
     {
         var percent = (_dieselFloater * 100).ToString("F2");
-        var betrag = Math.Round(_dieselfloaterBetrag, 2, MidpointRounding.AwayFromZero).ToString("F2", new System.Globalization.CultureInfo("de-DE"));
-        return $";;;;Dieselfloater {percent}%;{betrag}";
+        return $";;;;Dieselfloater {percent}%;{FormatBetrag(_dieselfloaterBetrag)}";
     }
 
     private double GetSumme()

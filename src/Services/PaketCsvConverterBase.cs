@@ -380,6 +380,10 @@ namespace RechnungsManager_V2.Services
         protected abstract string[] OutputColumnNames { get; }
         protected abstract string FormatOutputLine(long kundennummer, Rechnung rechnung, string bezeichnung, double preis);
 
+        // Beträge in der Kundenrechnung: auf zwei Stellen gerundet, mit deutschem Dezimalkomma.
+        protected static string FormatBetrag(double betrag) =>
+            Math.Round(betrag, 2, MidpointRounding.AwayFromZero).ToString("F2", new CultureInfo("de-DE"));
+
         // Die Summe der Zuschläge, die nicht Teil der ursprünglichen Rechnungsbeträge sind.
         protected virtual double GetGesamtBetragZuschlag() => 0;
 
@@ -445,7 +449,7 @@ namespace RechnungsManager_V2.Services
                         writer.WriteLine(zuschlagLine);
 
                     writer.WriteLine();
-                    writer.WriteLine($";;;;;{Math.Round(gesamtbetrag + GetGesamtBetragZuschlag(), 2, MidpointRounding.AwayFromZero).ToString("F2", new CultureInfo("de-DE"))}");
+                    writer.WriteLine($";;;;;{FormatBetrag(gesamtbetrag + GetGesamtBetragZuschlag())}");
                 }
 
                 PdfConverter pdfCsv = new(csvDatei, outputPath, null);
